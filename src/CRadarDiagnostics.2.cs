@@ -11,10 +11,6 @@ using Wrench_Shared;
 using Wrench_FileManager;
 using Wrench_Utilities;
 using Wrench_MessageBank;
-using Wrench_DataContract.Metrix;
-using Wrench_DataContract.Storage;
-using Wrench_DataContract.Configuration;
-using Wrench_DataContract.Management;
 using Wrench_DataContract.Utilities;
 using Wrench_SQLBank;
 

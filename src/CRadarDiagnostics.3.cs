@@ -144,16 +144,12 @@ namespace Wrench_Radar
                 //Processing the Activities
                 if (ProcessActivities(lstActivity) != CEnumerator.ReturnCode.SUCCESS)
                 {
-                    // This value is overwritten by the SUCCESS assignment that follows, so it does
-                    // not reach the caller.
                     eReturnCode = CEnumerator.ReturnCode.GenericFailure;
                 }
-
-
-                // This assignment runs whenever ProcessActivities returns, so a failed return from
-                // ProcessActivities does not change the overall result; only an exception reaching
-                // the catch below yields GenericFailure.
-                eReturnCode = CEnumerator.ReturnCode.SUCCESS;
+                else
+                {
+                    eReturnCode = CEnumerator.ReturnCode.SUCCESS;
+                }
             }
             catch (Exception ex) { olstArgs = new List<string>();  olstArgs.Add(ex.Message); this.moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, 1, olstArgs, this.moBaton.ConfigManager.DefaultLanguageID)); eReturnCode = CEnumerator.ReturnCode.GenericFailure; }
             finally
@@ -292,7 +288,7 @@ namespace Wrench_Radar
                         // activity is configured.
                         if (iActivityId == (int)CEnumerator.Radar.Activity.AnalyzeDBHealth)
                         {
-                            // When IS_ACTIVE parses to 0, deadlock health is first switched OFF. A
+                            // When IS_ACTIVE parses to 0, deadlock health is switched OFF. A
                             // non-numeric IS_ACTIVE throws here, after the update above has
                             // already been written.
                             if (oConfigureRadarActivitiesRequest.ActivityHeader != null && oConfigureRadarActivitiesRequest.ActivityHeader.IS_ACTIVE != null && int.Parse(oConfigureRadarActivitiesRequest.ActivityHeader.IS_ACTIVE.ToString()) == 0)
@@ -302,10 +298,8 @@ namespace Wrench_Radar
                                     eReturnCode = CEnumerator.ReturnCode.GenericFailure;
                                 }
                             }
-                            
-                            // This ON call runs for every AnalyzeDBHealth update, including right
-                            // after the OFF call above, so the ON setting is the last one applied.
-                            if (ConfigureHealthForDeadlockMonitor((int)CEnumerator.Radar.DiagnosticsHealth.DEADLOCK_HEALTH_ON) != CEnumerator.ReturnCode.SUCCESS)
+                            // Any other IS_ACTIVE switches deadlock health ON.
+                            else if (ConfigureHealthForDeadlockMonitor((int)CEnumerator.Radar.DiagnosticsHealth.DEADLOCK_HEALTH_ON) != CEnumerator.ReturnCode.SUCCESS)
                             {
                                 eReturnCode = CEnumerator.ReturnCode.GenericFailure;
                             }

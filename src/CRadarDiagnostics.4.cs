@@ -40,7 +40,7 @@ public partial class CRadarDiagnostics
 			if (eActivities.Count == 0)
 			{
 				moBaton.Messages.Add(Wrench_MessageBank.CMsgManager.GetMessage(Wrench_Shared.CEnumerator.Modules.CRadar,
-                    (int)Wrench_Shared.CEnumerator.Activity.RadarActivity.Diagnosis_InvalidSettings,
+                    (int)Wrench_Shared.CEnumerator.ErrorMessage.Diagnosis_InvalidSettings,
                     null).CopyMessageInformation("", -1, -1, "",
 												 1, null,
 												 Wrench_Shared.CEnumerator.MessageType.Error, null,
@@ -546,14 +546,14 @@ public partial class CRadarDiagnostics
 						}
 
 						// The second error log query, passed 2, reuses oDataSetResults without
-						// clearing it. Its text replaces sIssues from the first query when it
-						// returns rows. Otherwise the first query's text is kept.
+						// clearing it. Its text is added to sIssues from the first query when it
+						// returns rows.
 						if (GetErrorLogDetails(ref oDataSetResults,2) == Wrench_Shared.CEnumerator.ReturnCode.SUCCESS)
 						{
 							if (oDataSetResults.Tables.Count > 0 && oDataSetResults.Tables[0].Rows.Count > 0)
 							{
 								sFilterExpression = "CREATED_DATE>= '" + System.DateTime.Now.ToString("yyyy- MM-dd") + "'";
-								sIssues = "Unexpected Error logs founds (" + oDataSetResults.Tables[0].Rows.Count + ")\n";
+								sIssues = sIssues + "Unexpected Error logs founds (" + oDataSetResults.Tables[0].Rows.Count + ")\n";
 								if (oDataSetResults.Tables[0].Select(sFilterExpression).Count() > 0)
 								{
 									sIssues = sIssues + oDataSetResults.Tables[0].Select(sFilterExpression)[0]["ERROR_COUNT"].ToString() + " Error(s) found today only";

@@ -201,6 +201,7 @@ namespace Wrench_Radar
                         // Same whole-gigabyte truncation as the free space: a drive of
                         // 536,870,912,000 bytes reports 500, and anything below 1 GB reports 0.
                         dTotalSize = Convert.ToDecimal(logicalDrives.TotalSize / 1024 / 1024 / 1024);
+                        eRetVal = CEnumerator.ReturnCode.Success;
                     }
                 }
             }
@@ -234,7 +235,7 @@ namespace Wrench_Radar
             decimal dTotalTempSizeGB = -1;
             decimal dTotalSpaceInTmpDrive = -1;
             decimal dTotalFreeSpaceInTmpDrive = -1;
-            long TSpace = -1;
+            long TSpace = 0;
 
             oDsVaultUsageDetails = new DataSet();
             CFileManager oFileMngr = null;
@@ -304,10 +305,9 @@ namespace Wrench_Radar
                     oDrVaultUsage = null;
                     oDrVaultUsage = oDsVaultUsageDetails.Tables[0].NewRow();
 
-                    // The row is written with vault type 0 even though it is produced for
-                    // iVaultType 1 or -1. Any other iVaultType adds no row and falls into the
-                    // failure message below.
-                    oDrVaultUsage["VAULT_TYPE"] = 0;
+                    // The row is written with vault type 1, the temp vault, for iVaultType 1 or
+                    // -1. Any other iVaultType adds no row and falls into the failure message below.
+                    oDrVaultUsage["VAULT_TYPE"] = 1;
                     oDrVaultUsage["VAULT_USGAE_IN_GB"] = dTotalTempSizeGB;
                     oDrVaultUsage["TOTAL_SPACE_FREE_GB"] = dTotalFreeSpaceInTmpDrive;
                     oDrVaultUsage["TOTAL_SPACE_GB"] = dTotalSpaceInTmpDrive;
@@ -393,7 +393,7 @@ namespace Wrench_Radar
                             oListParam = new List<string>();
 
                             oListParam.Add((int)CEnumerator.Radar.Activity.DeadlockMonitor + "");
-                            oListSQLPars.Add(new SQL() { Query = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CEnumerator.Radar.SQL.SQL_GET_RADAR_ACTIVITIES_ON_STARTUP), Parameter = oListParam });
+                            oListSQLPars.Add(new SQL() { Query = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CSQLManager.Queries_Radar.SQL_GET_RADAR_ACTIVITIES_ON_STARTUP), Parameter = oListParam });
                             oDS = oDBMngr.GetData(oListSQLPars);
 
                             // The flag is switched on only when the startup-activities query
@@ -405,7 +405,7 @@ namespace Wrench_Radar
                             {
                                 oListSQLPars = new List<SQL>();
                                 oListParam = new List<string>();
-                                sSQL = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CEnumerator.Radar.SQL.SQL_ALTER_FLAG_FOR_WRENCH_PERFORMANCE_MONITOR_ON);
+                                sSQL = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CSQLManager.Queries_Radar.SQL_ALTER_FLAG_FOR_WRENCH_PERFORMANCE_MONITOR_ON);
 
                                 // The ALTER runs outside a transaction, which statements of this
                                 // kind require on database servers that refuse them inside a
@@ -427,7 +427,7 @@ namespace Wrench_Radar
                             oListSQLPars = new List<SQL>();
                             oListParam = new List<string>();
 
-                            sSQL = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CEnumerator.Radar.SQL.SQL_ALTER_FLAG_FOR_WRENCH_PERFORMANCE_MONITOR_OFF);
+                            sSQL = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CSQLManager.Queries_Radar.SQL_ALTER_FLAG_FOR_WRENCH_PERFORMANCE_MONITOR_OFF);
 
                             if (oDBMngr.SQLOutOfTrans(sSQL, ref oDT) != CEnumerator.ReturnCode.Success)
                             {
@@ -619,7 +619,7 @@ namespace Wrench_Radar
                     oListParam = new List<string>();
                     oListParam.Add(CSQLManager.GetSetStatement(moBaton.clientTimeZone, oDS));
                     oListParam.Add(p_iActivityId + "");
-                    sRadarActivitySP = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CEnumerator.Radar.SQL.SQL_UPDATE_RADAR_ACTIVITY, oListParam);
+                    sRadarActivitySP = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CSQLManager.Queries_Radar.SQL_UPDATE_RADAR_ACTIVITY, oListParam);
 
                     if ((eRetVal = oDBManager.ExecuteSQL(sRadarActivitySP)) != CEnumerator.ReturnCode.Success)
                     {

@@ -133,11 +133,11 @@ namespace Wrench_Radar
                     if (oDsInput.Tables["INPUT_MAIN"].Rows[i]["ACTIVITY_MODE"] != DBNull.Value)
                         CSQLManager.MakeParm(ref oDataSet, "ACTIVITY_MODE", CEnumerator.DBManager.DataTypes.Number, oDsInput.Tables["INPUT_MAIN"].Rows[i]["ACTIVITY_MODE"].ToString());
                     if (oDsInput.Tables["INPUT_MAIN"].Rows[i]["IS_ACTIVE"] != DBNull.Value)
-                        CSQLManager.MakeParm(ref oDataSet, "IS_ACTIVE", CEnumerator.DBManager.DataTypes.DateTime, oDsInput.Tables["INPUT_MAIN"].Rows[i]["IS_ACTIVE"].ToString());
+                        CSQLManager.MakeParm(ref oDataSet, "IS_ACTIVE", CEnumerator.DBManager.DataTypes.Number, oDsInput.Tables["INPUT_MAIN"].Rows[i]["IS_ACTIVE"].ToString());
                     if (oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_INTERVAL"] != DBNull.Value)
                         CSQLManager.MakeParm(ref oDataSet, "PROCESS_INTERVAL", CEnumerator.DBManager.DataTypes.Number, oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_INTERVAL"].ToString());
                     if (oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_DUE_DATE"] != DBNull.Value)
-                        CSQLManager.MakeParm(ref oDataSet, "PROCESS_DUE_DATE", CEnumerator.DBManager.DataTypes.Number, oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_DUE_DATE"].ToString());
+                        CSQLManager.MakeParm(ref oDataSet, "PROCESS_DUE_DATE", CEnumerator.DBManager.DataTypes.DateTime, oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_DUE_DATE"].ToString());
                     if (oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_START_TIME"] != DBNull.Value)
                         CSQLManager.MakeParm(ref oDataSet, "PROCESS_START_TIME", CEnumerator.DBManager.DataTypes.String, oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_START_TIME"].ToString());
                     if (oDsInput.Tables["INPUT_MAIN"].Rows[i]["EMAIL_ID"] != DBNull.Value)
