@@ -19,7 +19,7 @@ oBaton.ConfigManager.DbProviderFactory = SqlServerStandInFactory.Instance;
 
 CDBManager oDBManager = new CDBManager(ref oBaton);
 oDBManager.ExecuteSQL(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Wrench_SQLBank", "WrenchRadar.sql")));
-// The server to diagnose: one database with a fragmented index, little free disk, a missing index.
+// The server to diagnose: one database with a fragmented index, little free disk, a missing index, a deadlock.
 oDBManager.ExecuteSQL(@"INSERT INTO global_variables (NAME, VALUE) VALUES ('VERSION', 'Microsoft SQL Server 2022 (RTM) - 16.0.1000.6 (X64)');
 INSERT INTO sys.user_token (name, type) VALUES ('db_owner', 'ROLE');
 INSERT INTO sys.databases (database_id, name, compatibility_level, recovery_model_desc, is_auto_close_on) VALUES (5, 'WrenchRadarExample', 160, 'FULL', 1);
@@ -35,7 +35,8 @@ INSERT INTO sys.dm_db_missing_index_groups (index_group_handle, index_handle) VA
 INSERT INTO sys.dm_db_missing_index_group_stats (group_handle, user_seeks, avg_user_impact) VALUES (1, 1800, 91.5);
 INSERT INTO msdb.dbo.sysjobs (job_id, name, enabled) VALUES ('J1', 'Nightly ETL', 1);
 INSERT INTO msdb.dbo.sysjobhistory (instance_id, job_id, step_id, run_status, run_duration) VALUES (1, 'J1', 0, 1, 1502), (2, 'J1', 0, 1, 1230);
-INSERT INTO sys.server_event_sessions (event_session_id, name) VALUES (1, 'WRENCH_DEADLOCK_MONITOR');");
+INSERT INTO sys.server_event_sessions (event_session_id, name) VALUES (1, 'WRENCH_DEADLOCK_MONITOR');
+INSERT INTO sys.fn_xe_file_target_read_file (object_name, event_data, timestamp_utc) VALUES ('xml_deadlock_report', '<deadlock><victim-list><victimProcess id=""process1"" /></victim-list></deadlock>', '2026-12-12T08:15:00.000');");
 
 CRadarDiagnostics oRadar = new CRadarDiagnostics(ref oBaton);
 CEnumerator.ReturnCode eResult = oRadar.ProcessDiagnostics(new DataRequest());

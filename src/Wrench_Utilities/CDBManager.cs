@@ -14,7 +14,7 @@ namespace Wrench_Utilities
     /// <summary>
     /// Plain ADO.NET through the baton's DbProviderFactory. A failed statement is logged to
     /// DBTransactionErrorLog, a failed read to UnexpectedErrorLog, one file a day under the
-    /// application folder.
+    /// application folder; both folders are made when the manager starts.
     /// </summary>
     public class CDBManager
     {
@@ -23,6 +23,8 @@ namespace Wrench_Utilities
         public CDBManager(ref CBaton roBaton)
         {
             moBaton = roBaton;
+            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DBTransactionErrorLog"));
+            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UnexpectedErrorLog"));
         }
 
         /// <summary>One table per result, named by SQL.TableName; an empty set when a read fails.</summary>
@@ -199,9 +201,7 @@ namespace Wrench_Utilities
 
         private static void Log(string sFolder, string sText, IEnumerable<string> lstSQL)
         {
-            string sPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sFolder);
-            Directory.CreateDirectory(sPath);
-            File.AppendAllText(Path.Combine(sPath, DateTime.Now.ToString("yyyy-MM-dd") + ".txt"),
+            File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, sFolder, DateTime.Now.ToString("yyyy-MM-dd") + ".txt"),
                 DateTime.Now.ToString("o") + " " + sText + Environment.NewLine + string.Join(Environment.NewLine, lstSQL) + Environment.NewLine);
         }
     }
