@@ -14,17 +14,21 @@ namespace Wrench_Utilities
     /// <summary>
     /// Plain ADO.NET through the baton's DbProviderFactory. A failed statement is logged to
     /// DBTransactionErrorLog, a failed read to UnexpectedErrorLog, one file a day under the
-    /// application folder; both folders are made when the manager starts.
+    /// application folder; both folders are made once, when the first manager is created.
     /// </summary>
     public class CDBManager
     {
         private CBaton moBaton;
 
+        static CDBManager()
+        {
+            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DBTransactionErrorLog"));
+            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UnexpectedErrorLog"));
+        }
+
         public CDBManager(ref CBaton roBaton)
         {
             moBaton = roBaton;
-            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DBTransactionErrorLog"));
-            Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UnexpectedErrorLog"));
         }
 
         /// <summary>One table per result, named by SQL.TableName; an empty set when a read fails.</summary>
