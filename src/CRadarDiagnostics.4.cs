@@ -530,7 +530,7 @@ public partial class CRadarDiagnostics
 								{
 									// When several rows match, only ERROR_COUNT from the first
 									// matching row is reported.
-									sIssues = sIssues + oDataSetResults.Tables[0].Select(sFilterExpression)[0]["ERROR_COUNT"].ToString() + " Error(s) found today only";
+									sIssues = sIssues + oDataSetResults.Tables[0].Select(sFilterExpression)[0]["ERROR_COUNT"].ToString() + " Error(s) found today only\n";
 								}								
 							}
 						}

@@ -105,7 +105,7 @@ INSERT INTO sys.dm_db_missing_index_group_stats (group_handle, user_seeks, avg_u
             Assert.Equal("No Issues found", oResults[2]);
             Assert.Equal("Server running out of disk space on Local Disk(E:\\)", oResults[5]);
             Assert.Equal("Missing Indexes founds (1)", oResults[7]);
-            Assert.Matches(@"^DB Error logs founds \(\d+\)\n\d+ Error\(s\) found today onlyUnexpected Error logs founds \(\d+\)\n\d+ Error\(s\) found today only$", oResults[8]);
+            Assert.Matches(@"^DB Error logs founds \(\d+\)\n\d+ Error\(s\) found today only\nUnexpected Error logs founds \(\d+\)\n\d+ Error\(s\) found today only$", oResults[8]);
         }
 
         [Fact]
