@@ -61,7 +61,7 @@ namespace Wrench_Radar
                     if (oGetDiagnosticsDetailsRequest.objectProperties[iValues].PROPERTY_VALUE is Int64 || oGetDiagnosticsDetailsRequest.objectProperties[iValues].PROPERTY_VALUE is int)
                         lstDiagnosisNo.Add((int)oGetDiagnosticsDetailsRequest.objectProperties[iValues].PROPERTY_VALUE);
                     else if (oGetDiagnosticsDetailsRequest.objectProperties[iValues].PROPERTY_VALUE is List<int>)
-                        lstDiagnosisNo = oGetDiagnosticsDetailsRequest.objectProperties[iValues].PROPERTY_VALUE;
+                        lstDiagnosisNo.AddRange(oGetDiagnosticsDetailsRequest.objectProperties[iValues].PROPERTY_VALUE);
                     else
                     {
                         // Any other value is converted to a list of integers and appended, so
@@ -158,10 +158,10 @@ namespace Wrench_Radar
                     lstSQL = new List<SQL>();
                     oSet = null;
                     // The summary comes straight from a stored query rather than a helper method.
-                    // This query's result is judged only by whether its table collection exists.
+                    // A failed query leaves the set without tables.
                     lstSQL.Add(new SQL { Query = CSQLManager.GetSQL(CEnumerator.Modules.WrenchRadar, 9) });
                     oSet = oDiagnosticDBManager.GetData(lstSQL);
-                    if (oSet.Tables != null)
+                    if (oSet.Tables.Count > 0)
                     {
                         oSet.Tables[0].TableName = "DIAGNOSIS_SUMMARY";
                         oResultSet.Tables.Add(oSet.Tables["DIAGNOSIS_SUMMARY"].Copy());

@@ -53,9 +53,7 @@ namespace Wrench_Radar
                     {
                         if (oProcessDiagnosticsRequest.objectProperties[i].PROPERTY_VALUE is long || oProcessDiagnosticsRequest.objectProperties[i].PROPERTY_VALUE is int)
                         {
-                            // The value is unboxed as int, so a boxed long here throws
-                            // InvalidCastException even though the type check above accepts it;
-                            // the catch below then reports it as a generic failure.
+                            // PROPERTY_VALUE is dynamic, so (int) converts a boxed long as well as an int.
                             lstActivity.Add((CEnumerator.Radar.Activity)(int)oProcessDiagnosticsRequest.objectProperties[i].PROPERTY_VALUE);
                         }
                     }
@@ -295,22 +293,21 @@ namespace Wrench_Radar
                             {
                                 if (ConfigureHealthForDeadlockMonitor((int)CEnumerator.Radar.DiagnosticsHealth.DEADLOCK_HEALTH_OFF) != CEnumerator.ReturnCode.SUCCESS)
                                 {
-                                    eReturnCode = CEnumerator.ReturnCode.GenericFailure;
+                                    return eReturnCode;
                                 }
                             }
                             // Any other IS_ACTIVE switches deadlock health ON.
                             else if (ConfigureHealthForDeadlockMonitor((int)CEnumerator.Radar.DiagnosticsHealth.DEADLOCK_HEALTH_ON) != CEnumerator.ReturnCode.SUCCESS)
                             {
-                                eReturnCode = CEnumerator.ReturnCode.GenericFailure;
+                                return eReturnCode;
                             }
                         }
 
                         #endregion
 
                         
-                        // This overwrites any GenericFailure set by the deadlock-health calls
-                        // above, so a failure there still returns SUCCESS once the activity update
-                        // has succeeded.
+                        // A failed deadlock-health call above has returned GenericFailure, though the
+                        // activity update is already written.
                         eReturnCode= CEnumerator.ReturnCode.SUCCESS;
                     }
                 }

@@ -65,8 +65,8 @@ public partial class CRadarDiagnostics
 					sFilter = " AND PAGE_COUNT>1000 AND AVG_FRAGMENTATION_IN_PERCENT>50";
 					if (GetReIndexingList(sFilter, ref oDataSetResults) == Wrench_Shared.CEnumerator.ReturnCode.SUCCESS)
 					{ 
-						// A successful call can still return no tables or no rows. Both cases
-						// leave sIssues empty, so the row records "No Issues found".
+						// A successful call can still return no rows. That leaves sIssues empty,
+						// so the row records "No Issues found".
 						if (oDataSetResults.Tables.Count>0 && oDataSetResults.Tables[0].Rows.Count > 0)
 						{
 							sIssues = "Reindexing Needed for " + oDataSetResults.Tables[0].Rows.Count + " indexes";
@@ -82,9 +82,9 @@ public partial class CRadarDiagnostics
 														 Wrench_Shared.CEnumerator.MessageType.Error, null,
 														 Wrench_Shared.CEnumerator.ReturnCode.InternalFault, null));
 						eReturn = Wrench_Shared.CEnumerator.ReturnCode.SQLError;
+						sIssues = moBaton.Messages.Last().Text;
 					}
-					// The row is added even when the SQL call failed. Because sIssues was cleared
-					// first, that failed check is also stored as "No Issues found".
+					// The row is added even when the SQL call failed, and then records that failure.
 					if(sIssues==string.Empty)
 					{
 						sIssues = "No Issues found";
@@ -284,6 +284,12 @@ public partial class CRadarDiagnostics
 									}
 								}								
 							}
+							else
+							{
+								// GetDeadLockDetails has added its message.
+								sIssues = sIssues + moBaton.Messages.Last().Text;
+								eReturn = Wrench_Shared.CEnumerator.ReturnCode.SQLError;
+							}
 						}
 						else
 						{
@@ -296,6 +302,7 @@ public partial class CRadarDiagnostics
 														   Wrench_Shared.CEnumerator.MessageType.Error, null,
 														   Wrench_Shared.CEnumerator.ReturnCode.InternalFault, null));
 							eReturn = Wrench_Shared.CEnumerator.ReturnCode.SQLError;
+							sIssues = moBaton.Messages.Last().Text;
 						}
 						// The row is written whether the queries succeeded or failed, so a
 						// DeadLockHealthCheck request that passes the privilege check always
@@ -403,6 +410,7 @@ public partial class CRadarDiagnostics
 															Wrench_Shared.CEnumerator.MessageType.Error, null,
 															Wrench_Shared.CEnumerator.ReturnCode.InternalFault, null));
 							eReturn = Wrench_Shared.CEnumerator.ReturnCode.SQLError;
+							sIssues = moBaton.Messages.Last().Text;
 						}
 
 						if (sIssues == string.Empty)
@@ -447,6 +455,7 @@ public partial class CRadarDiagnostics
 															Wrench_Shared.CEnumerator.MessageType.Error, null,
 															Wrench_Shared.CEnumerator.ReturnCode.InternalFault, null));
 							eReturn = Wrench_Shared.CEnumerator.ReturnCode.SQLError;
+							sIssues = moBaton.Messages.Last().Text;
 						}
 
 						if (sIssues == string.Empty)
@@ -475,7 +484,7 @@ public partial class CRadarDiagnostics
 						oDataSetResults = null;
 						// The date condition is passed as raw SQL text and appended to the query
 						// in GetTemporaryTables.
-						if (GetTemporaryTables("AND CREATE_DATE <=DATEADD(MONTH,3,GETDATE())", ref oDataSetResults) == Wrench_Shared.CEnumerator.ReturnCode.SUCCESS)
+						if (GetTemporaryTables("AND CREATE_DATE <=DATEADD(MONTH,-3,GETDATE())", ref oDataSetResults) == Wrench_Shared.CEnumerator.ReturnCode.SUCCESS)
 						{
 							if (oDataSetResults.Tables.Count > 0 && oDataSetResults.Tables[0].Rows.Count > 0)
 							{
@@ -491,6 +500,7 @@ public partial class CRadarDiagnostics
 															Wrench_Shared.CEnumerator.MessageType.Error, null,
 															Wrench_Shared.CEnumerator.ReturnCode.InternalFault, null));
 							eReturn = Wrench_Shared.CEnumerator.ReturnCode.SQLError;
+							sIssues = moBaton.Messages.Last().Text;
 						}
 
 						if (sIssues == string.Empty)
@@ -635,7 +645,7 @@ public partial class CRadarDiagnostics
 					oResults.AcceptChanges();
 				}			
 			// The save is attempted only if at least one check added a row. If none did, the
-			// method still returns SUCCESS.
+			// method still returns SUCCESS unless a check failed.
 			if (oResults != null && oResults.Tables != null && oResults.Tables["INPUT_MAIN"].Rows.Count > 0)
 			{
 				// If the save fails, the method returns InternalFault and any earlier SQLError or
@@ -646,9 +656,10 @@ public partial class CRadarDiagnostics
 					return eReturn;
 				}
 			}
-			// After a successful save, SUCCESS replaces any failure code set by an individual
-			// check. Those failures remain visible only through moBaton.Messages.
-			eReturn = Wrench_Shared.CEnumerator.ReturnCode.SUCCESS;
+			// After a successful save, SUCCESS is returned unless a check set its failure code
+			// above; those failures are in moBaton.Messages too.
+			if (eReturn == Wrench_Shared.CEnumerator.ReturnCode.InternalFault)
+				eReturn = Wrench_Shared.CEnumerator.ReturnCode.SUCCESS;
 		}
 		catch (Exception oException)
 		{

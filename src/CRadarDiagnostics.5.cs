@@ -100,7 +100,7 @@ namespace Wrench_Radar
                         }
                         else if (oDownloadErrorlogsRequest.objectProperties[i].PROPERTY_VALUE is List<string>)
                         {
-                            lcFileNames = oDownloadErrorlogsRequest.objectProperties[i].PROPERTY_VALUE;
+                            lcFileNames.AddRange(oDownloadErrorlogsRequest.objectProperties[i].PROPERTY_VALUE);
                         }
                         else if (oDownloadErrorlogsRequest.objectProperties[i].PROPERTY_VALUE.ToObject<List<string>>() is List<string>) 
                         {
@@ -109,6 +109,14 @@ namespace Wrench_Radar
                         }
                     }
 
+                }
+
+                // Only error logs, the files that GetErrorLogDetails lists from its two folders, are downloaded.
+                if (lcFileNames.Count == 0 || lcFileNames.Any(f => !new[] { "DBTransactionErrorLog", "UnexpectedErrorLog" }.Any(d => Path.GetDirectoryName(Path.GetFullPath(f)) == Path.Combine(AppDomain.CurrentDomain.BaseDirectory, d))))
+                {
+                    moBaton.Messages.Add(CMsgManager.GetMessage(Modules.Radar, (Int32)CMsgManager.Messages_Radar.ErrorDownloadingFile, loParam, (Int32)MessageType.Error));
+                    moBaton.Messages.ProcessStatus = (Int32)ProcessStatus.Failed;
+                    return loDownloadActivityResponse;
                 }
 
                 oFileManager = new CFileManager(ref moBaton);

@@ -273,7 +273,7 @@ namespace Wrench_Radar
                         oLstSQL.Add(new SQL { Query = CSQLManager.GetSQL(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 11, SFilterValues) });
                         oDsDeadLockDeatails = oDBManager.GetData(oLstSQL);
 
-                        if (oDsDeadLockDeatails.Tables!=null)
+                        if (oDsDeadLockDeatails.Tables.Count > 0)
                         {
                             ioResult = CEnumerator.ReturnCode.Success;
                         }
@@ -346,7 +346,7 @@ namespace Wrench_Radar
                         oLstSQL.Add(new SQL { Query = CSQLManager.GetSQL(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 8, SFilterValues) });
                         oDsSQLJobScheduleDetails = oDBManager.GetData(oLstSQL);
 
-                        if (oDsSQLJobScheduleDetails.Tables!=null)
+                        if (oDsSQLJobScheduleDetails.Tables.Count > 0)
                         {
                             ioResult = CEnumerator.ReturnCode.Success; ;
                         }
@@ -419,7 +419,9 @@ namespace Wrench_Radar
                         oLstSQL.Add(new SQL { Query = CSQLManager.GetSQL(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 13, SFilterValues) });
                         oDsMissingIndexAnalysis = oDBManager.GetData(oLstSQL);
 
-                        ioResult = CEnumerator.ReturnCode.Success; ;
+                        // A failed query leaves the set without tables.
+                        if (oDsMissingIndexAnalysis.Tables.Count > 0)
+                            ioResult = CEnumerator.ReturnCode.Success; ;
                     }
                     else
                     {
@@ -482,7 +484,8 @@ namespace Wrench_Radar
                         oLstSQL.Add(new SQL { Query = CSQLManager.GetSQL(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 14, SFilterValues) });
                         oDsTemporaryTablesAnalysis = oDBManager.GetData(oLstSQL);
 
-                        ioResult = CEnumerator.ReturnCode.Success; ;
+                        if (oDsTemporaryTablesAnalysis.Tables.Count > 0)
+                            ioResult = CEnumerator.ReturnCode.Success; ;
                     }
                     else
                     {
@@ -544,7 +547,8 @@ namespace Wrench_Radar
 
                 if (oLstSQL.Count > 0)
                     oDsReindexList = oDBManager.GetData(oLstSQL);
-                ioResult = CEnumerator.ReturnCode.Success; ;
+                if (oDsReindexList.Tables.Count > 0)
+                    ioResult = CEnumerator.ReturnCode.Success; ;
             }
             catch (Exception ex)
             {

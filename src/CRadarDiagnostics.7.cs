@@ -636,12 +636,11 @@ namespace Wrench_Radar
             }
             catch (Exception exc)
             {
-                // Unlike the other methods, this catch leaves eRetVal unchanged. It keeps whatever
-                // the last step set, which can be Success if the failure came after a successful
-                // update.
+                // A failure on a later row fails the whole call, though earlier rows stay saved.
                 oList = new List<string>();
                 oList.Add(exc.Message);
                 moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, 1, oList, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
+                eRetVal = CEnumerator.ReturnCode.Fail;
 
             }
             finally

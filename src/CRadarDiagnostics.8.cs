@@ -52,6 +52,8 @@ namespace Wrench_Radar
                     // A fresh parameter set for each row, so values from one row never carry into
                     // the next.
                     oDataSet = new DataSet();
+                    // Each row updates its own process.
+                    Int32.TryParse(oDsInput.Tables["INPUT_MAIN"].Rows[i]["RADAR_PROCESS_ID"].ToString(), out iProcessId);
                     // Columns holding DBNull get no parameter, so they are left out of the SET
                     // clause built below.
                     if (oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_START"] != DBNull.Value)
@@ -127,6 +129,8 @@ namespace Wrench_Radar
                 for (int i = 0; i < oDsInput.Tables["INPUT_MAIN"].Rows.Count; i++)
                 {
                     oDataSet = new DataSet();
+                    // Each row updates its own activity.
+                    Int32.TryParse(oDsInput.Tables["INPUT_MAIN"].Rows[i]["ACTIVITY_ID"].ToString(), out iActivityId);
                     // Only non-DBNull columns become parameters, so a row with every column null
                     // still produces a statement from whatever GetSetStatement returns for an
                     // empty set.
@@ -139,11 +143,11 @@ namespace Wrench_Radar
                     if (oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_DUE_DATE"] != DBNull.Value)
                         CSQLManager.MakeParm(ref oDataSet, "PROCESS_DUE_DATE", CEnumerator.DBManager.DataTypes.DateTime, oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_DUE_DATE"].ToString());
                     if (oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_START_TIME"] != DBNull.Value)
-                        CSQLManager.MakeParm(ref oDataSet, "PROCESS_START_TIME", CEnumerator.DBManager.DataTypes.String, oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_START_TIME"].ToString());
+                        CSQLManager.MakeParm(ref oDataSet, "PROCESS_START_TIME", CEnumerator.DBManager.DataTypes.DateTime, oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_START_TIME"].ToString());
                     if (oDsInput.Tables["INPUT_MAIN"].Rows[i]["EMAIL_ID"] != DBNull.Value)
                         CSQLManager.MakeParm(ref oDataSet, "EMAIL_ID", CEnumerator.DBManager.DataTypes.String, oDsInput.Tables["INPUT_MAIN"].Rows[i]["EMAIL_ID"].ToString());
                     if (oDsInput.Tables["INPUT_MAIN"].Rows[i]["LAST_PROCESSED_ON"] != DBNull.Value)
-                        CSQLManager.MakeParm(ref oDataSet, "LAST_PROCESSED_ON", CEnumerator.DBManager.DataTypes.Number, oDsInput.Tables["INPUT_MAIN"].Rows[i]["LAST_PROCESSED_ON"].ToString());
+                        CSQLManager.MakeParm(ref oDataSet, "LAST_PROCESSED_ON", CEnumerator.DBManager.DataTypes.DateTime, oDsInput.Tables["INPUT_MAIN"].Rows[i]["LAST_PROCESSED_ON"].ToString());
 
                     oStringList = new List<string>();
                     // The SET clause goes first and the activity id second, the order template

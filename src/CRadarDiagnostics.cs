@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using Wrench_DataContract.Utilities;
 using Wrench_Shared;
 using Wrench_Utilities;
@@ -107,13 +108,17 @@ namespace Wrench_Radar
 
                 if (oCommands.Count > 0)
                 {
+                    // Only the statements that the reindexing list itself builds are run; any other is refused as failed.
+                    GetReIndexingList("", ref oIndexList);
                     for (var i = 0; i < oCommands.Count; i++)
                     {
-                        if (oDBManager.ExecuteSQL(oCommands[i].ToString()) == Wrench_Shared.CEnumerator.ReturnCode.eFailed)
+                        if (oIndexList.Tables.Count == 0 || !oIndexList.Tables[0].Rows.Cast<DataRow>().Any(r => r["QUERY"].ToString() == oCommands[i])
+                            || oDBManager.ExecuteSQL(oCommands[i].ToString()) == Wrench_Shared.CEnumerator.ReturnCode.eFailed)
                         {
                             MessageParameters = new List<string>();
                             nIndexName = oCommands[i].ToString() + "\n";
                             nReturnValue = Wrench_Shared.CEnumerator.ReturnCode.eFailed;
+                            nTaskResult = Wrench_Shared.CEnumerator.ReturnCode.eFailed;
                             MessageParameters.Add(nIndexName);
                             moBaton.Messages.Add(CMsgManager.GetMessage(Wrench_Shared.CEnumerator.Modules.eRadar,
                             (int)Wrench_Shared.CEnumerator.ResultCodes.eDBObjectReindexingFailed, MessageParameters, 1));
@@ -178,10 +183,10 @@ namespace Wrench_Radar
                         if (i + 1 < oIndexList.Tables["REINDEXING_LIST"].Rows.Count)
                         {
                             nProcessProgressInfo = nWeightage.ToString() + "% Completed,\n Active Index:"
-                                + oIndexList.Tables["REINDEXING_LIST"].Rows[i]["TABLE_NAME"].ToString()
-                                + "." + oIndexList.Tables["REINDEXING_LIST"].Rows[i]["INDEX_NAME"].ToString()
-                                + "(Page Count:" + oIndexList.Tables["REINDEXING_LIST"].Rows[i]["PAGE_COUNT"].ToString()
-                                + ", Fragmentation% : " + oIndexList.Tables["REINDEXING_LIST"].Rows[i]["AVG_FRAGMENTATION_IN_PERCENT"].ToString() + ")";
+                                + oIndexList.Tables["REINDEXING_LIST"].Rows[i + 1]["TABLE_NAME"].ToString()
+                                + "." + oIndexList.Tables["REINDEXING_LIST"].Rows[i + 1]["INDEX_NAME"].ToString()
+                                + "(Page Count:" + oIndexList.Tables["REINDEXING_LIST"].Rows[i + 1]["PAGE_COUNT"].ToString()
+                                + ", Fragmentation% : " + oIndexList.Tables["REINDEXING_LIST"].Rows[i + 1]["AVG_FRAGMENTATION_IN_PERCENT"].ToString() + ")";
                         }
                         else
                         {
@@ -227,7 +232,9 @@ namespace Wrench_Radar
                     nReturnValue = Wrench_Shared.CEnumerator.ReturnCode.eSuccess;
                 }
 
-                nReturnValue = Wrench_Shared.CEnumerator.ReturnCode.eSuccess;
+                // A QUERY command that failed above keeps the failure.
+                if (nTaskResult != Wrench_Shared.CEnumerator.ReturnCode.eFailed)
+                    nReturnValue = Wrench_Shared.CEnumerator.ReturnCode.eSuccess;
             }
             catch (Exception exc)
             {

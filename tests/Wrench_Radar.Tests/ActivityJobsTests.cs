@@ -47,12 +47,13 @@ INSERT INTO sys.dm_db_index_physical_stats (database_id, object_id, index_id, pa
             using RadarDatabase oDb = new RadarDatabase().WithServer();
             oDb.Execute(FragmentedIndexes);
 
-            oDb.Radar.ProcessReIndex(Request("QUERY", "ALTER INDEX [IX_ORDERS_DATE] ON [ORDERS] REORGANIZE", "ALTER INDEX [IX_MISSING] ON [ORDERS] REBUILD"));
+            // Only the statements of the reindexing list run; any other is refused like a failed one.
+            Assert.Equal(CEnumerator.ReturnCode.eFailed, oDb.Radar.ProcessReIndex(Request("QUERY", "ALTER INDEX [IX_ORDERS_DATE] ON [ORDERS] REORGANIZE", "ALTER INDEX [IX_MISSING] ON [ORDERS] REBUILD", "UPDATE RADAR_ACTIVITIES SET IS_ACTIVE = 0")));
 
             Assert.Equal(new object[] { 70d, 0d }, oDb.Query("SELECT avg_fragmentation_in_percent FROM sys.dm_db_index_physical_stats ORDER BY index_id").Rows.Cast<DataRow>().Select(r => r[0]));
-            CMessage oMessage = oDb.Baton.Messages.Single();
-            Assert.Equal((int)CEnumerator.ResultCodes.eDBObjectReindexingFailed, oMessage.Number);
-            Assert.Contains("IX_MISSING", oMessage.Text);
+            Assert.Equal(8L, oDb.Query("SELECT COUNT(*) FROM RADAR_ACTIVITIES WHERE IS_ACTIVE = 1").Rows[0][0]);
+            Assert.All(oDb.Baton.Messages, m => Assert.Equal((int)CEnumerator.ResultCodes.eDBObjectReindexingFailed, m.Number));
+            Assert.Collection(oDb.Baton.Messages, m => Assert.Contains("IX_MISSING", m.Text), m => Assert.Contains("UPDATE RADAR_ACTIVITIES", m.Text));
         }
 
         [Fact]
@@ -71,12 +72,12 @@ INSERT INTO sys.dm_db_index_physical_stats (database_id, object_id, index_id, pa
         public void ConfigureRadarActivities_SavesTheSettings()
         {
             using RadarDatabase oDb = new RadarDatabase().WithServer();
-            ActivityProcess oRequest = new ActivityProcess { ActivityHeader = new ActivityHeader { ACTIVITY_ID = 5, IS_ACTIVE = 0, PROCESS_INTERVAL = 30, PROCESS_DUE_DATE = new DateTime(2027, 1, 2, 3, 4, 5), EMAIL_ID = "dba@example.com" } };
+            ActivityProcess oRequest = new ActivityProcess { ActivityHeader = new ActivityHeader { ACTIVITY_ID = 5, IS_ACTIVE = 0, PROCESS_INTERVAL = 30, PROCESS_DUE_DATE = new DateTime(2027, 1, 2, 3, 4, 5), PROCESS_START_TIME = new DateTime(2027, 1, 13, 22, 30, 0), EMAIL_ID = "dba@example.com" } };
 
             Assert.Equal(CEnumerator.ReturnCode.Success, oDb.Radar.ConfigureRadarActivities(oRequest));
 
-            DataRow oRow = oDb.Query("SELECT IS_ACTIVE, PROCESS_INTERVAL, PROCESS_DUE_DATE, EMAIL_ID FROM RADAR_ACTIVITIES WHERE ACTIVITY_ID = 5").Rows[0];
-            Assert.Equal(new object[] { 0L, 30L, "2027-01-02T03:04:05.000", "dba@example.com" }, oRow.ItemArray);
+            DataRow oRow = oDb.Query("SELECT IS_ACTIVE, PROCESS_INTERVAL, PROCESS_DUE_DATE, PROCESS_START_TIME, EMAIL_ID FROM RADAR_ACTIVITIES WHERE ACTIVITY_ID = 5").Rows[0];
+            Assert.Equal(new object[] { 0L, 30L, "2027-01-02T03:04:05.000", "2027-01-13T22:30:00.000", "dba@example.com" }, oRow.ItemArray);
         }
 
         [Fact]

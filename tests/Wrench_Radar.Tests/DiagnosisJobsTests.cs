@@ -151,6 +151,20 @@ INSERT INTO sys.dm_db_missing_index_group_stats (group_handle, user_seeks, avg_u
         }
 
         [Fact]
+        public void ProcessDiagnostics_RecordsACheckWhoseQueryFailsAsFailed()
+        {
+            using RadarDatabase oDb = new RadarDatabase().WithServer();
+            // A server whose index statistics cannot be read: the reindexing query fails.
+            oDb.Execute(ServerState + "DROP TABLE sys.dm_db_index_physical_stats; CREATE TABLE sys.dm_db_index_physical_stats (database_id INT);");
+
+            Assert.Equal(CEnumerator.ReturnCode.GenericFailure, oDb.Radar.ProcessDiagnostics(Request("RADAR_ACTVITY", 1, 5)));
+
+            Assert.Equal((int)CEnumerator.ErrorMessage.GeneralSQLError, oDb.Baton.Messages.Single().Number);
+            Assert.Equal(oDb.Baton.Messages[0].Text, Results(oDb)[1]);
+            Assert.Equal("Server running out of disk space on Local Disk(E:\\)", Results(oDb)[5]);
+        }
+
+        [Fact]
         public void ProcessDiagnostics_FailsWhenTheResultCannotBeSaved()
         {
             using RadarDatabase oDb = new RadarDatabase().WithServer();
@@ -160,6 +174,12 @@ INSERT INTO sys.dm_db_missing_index_group_stats (group_handle, user_seeks, avg_u
 
             Assert.Contains(oDb.Baton.Messages, m => m.Text.Contains("NATIVE_SERVER_ID"));
             Assert.Empty(Results(oDb));
+
+            // The first result saved, the next process id runs past the id range.
+            oDb.Execute("INSERT INTO SYS_CONFIG (NATIVE_SERVER_ID) VALUES (2147); UPDATE COUNTERS_RADAR SET NEXT_RADAR_PROCESS_ID = 99999;");
+            Assert.Equal(CEnumerator.ReturnCode.GenericFailure, oDb.Radar.ProcessDiagnostics(Request("RADAR_ACTVITY", 2, 5)));
+            Assert.EndsWith("The next id is out of range.", oDb.Baton.Messages.Last().Text);
+            Assert.Equal(new long[] { 2 }, Results(oDb).Keys);
         }
     }
 }

@@ -80,32 +80,49 @@ namespace Wrench_Radar.Tests
         }
 
         [Fact]
-        public void DownloadErrorlogs_CopiesOneFileAndZipsSeveral()
+        public void DownloadErrorlogs_CopiesOneLogAndZipsSeveral()
         {
             using RadarDatabase oDb = new RadarDatabase();
-            string sFirst = Path.Combine(oDb.Folder, "first.txt"), sSecond = Path.Combine(oDb.Folder, "second.txt");
+            string sFolder = Path.Combine(AppContext.BaseDirectory, "UnexpectedErrorLog");
+            string sFirst = Path.Combine(sFolder, "test-first.txt"), sSecond = Path.Combine(sFolder, "test-second.txt"), sOutside = Path.Combine(oDb.Folder, "outside.txt");
             File.WriteAllText(sFirst, "first log");
             File.WriteAllText(sSecond, "second log");
+            File.WriteAllText(sOutside, "not a log");
+            try
+            {
+                DataRequest oRequest = new DataRequest();
+                oRequest.objectProperties.Add(new ObjectProperty { PROPERTY = "FILE_NAMES", PROPERTY_VALUE = sFirst });
+                string sCopy = (string)oDb.Radar.DownloadErrorlogs(oRequest).DataList["FILE_PATH"][0][0].Value;
+                Assert.StartsWith(Path.Combine(oDb.Folder, "vault"), sCopy);
+                Assert.Equal("first log", File.ReadAllText(sCopy));
 
-            DataRequest oRequest = new DataRequest();
-            oRequest.objectProperties.Add(new ObjectProperty { PROPERTY = "FILE_NAMES", PROPERTY_VALUE = sFirst });
-            string sCopy = (string)oDb.Radar.DownloadErrorlogs(oRequest).DataList["FILE_PATH"][0][0].Value;
-            Assert.StartsWith(Path.Combine(oDb.Folder, "vault"), sCopy);
-            Assert.Equal("first log", File.ReadAllText(sCopy));
+                oRequest.objectProperties[0].PROPERTY_VALUE = new List<string> { sFirst, sSecond };
+                string sZip = (string)oDb.Radar.DownloadErrorlogs(oRequest).DataList["FILE_PATH"][0][0].Value;
+                using (ZipArchive oZip = ZipFile.OpenRead(sZip))
+                    Assert.Equal(new[] { "test-first.txt", "test-second.txt" }, oZip.Entries.Select(e => e.Name).OrderBy(n => n));
+                Assert.Equal((int)CEnumerator.ProcessStatus.Succeeded, oDb.Baton.Messages.ProcessStatus);
 
-            oRequest.objectProperties[0].PROPERTY_VALUE = new List<string> { sFirst, sSecond };
-            string sZip = (string)oDb.Radar.DownloadErrorlogs(oRequest).DataList["FILE_PATH"][0][0].Value;
-            using (ZipArchive oZip = ZipFile.OpenRead(sZip))
-                Assert.Equal(new[] { "first.txt", "second.txt" }, oZip.Entries.Select(e => e.Name).OrderBy(n => n));
-            Assert.Equal((int)CEnumerator.ProcessStatus.Succeeded, oDb.Baton.Messages.ProcessStatus);
+                // A file outside the error-log folders is not handed out, alone or among logs.
+                foreach (object oValue in new object[] { sOutside, new List<string> { sFirst, sOutside } })
+                {
+                    oRequest.objectProperties[0].PROPERTY_VALUE = oValue;
+                    Assert.Empty(oDb.Radar.DownloadErrorlogs(oRequest).DataList);
+                    Assert.Equal((int)CMsgManager.Messages_Radar.ErrorDownloadingFile, oDb.Baton.Messages.Last().Number);
+                }
 
-            oRequest.objectProperties[0].PROPERTY_VALUE = Path.Combine(oDb.Folder, "missing.txt");
-            Assert.Empty(oDb.Radar.DownloadErrorlogs(oRequest).DataList);
-            Assert.Equal((int)CMsgManager.Messages_Radar.ErrorDownloadingFile, oDb.Baton.Messages.Last().Number);
+                oRequest.objectProperties[0].PROPERTY_VALUE = Path.Combine(sFolder, "missing.txt");
+                Assert.Empty(oDb.Radar.DownloadErrorlogs(oRequest).DataList);
+                Assert.Equal((int)CMsgManager.Messages_Radar.ErrorDownloadingFile, oDb.Baton.Messages.Last().Number);
 
-            Assert.Empty(oDb.Radar.DownloadErrorlogs(null).DataList);
-            Assert.Equal((int)CMsgManager.Messages_Radar.Error, oDb.Baton.Messages.Last().Number);
-            Assert.Equal((int)CEnumerator.ProcessStatus.Failed, oDb.Baton.Messages.ProcessStatus);
+                Assert.Empty(oDb.Radar.DownloadErrorlogs(null).DataList);
+                Assert.Equal((int)CMsgManager.Messages_Radar.Error, oDb.Baton.Messages.Last().Number);
+                Assert.Equal((int)CEnumerator.ProcessStatus.Failed, oDb.Baton.Messages.ProcessStatus);
+            }
+            finally
+            {
+                File.Delete(sFirst);
+                File.Delete(sSecond);
+            }
         }
     }
 }
