@@ -26,14 +26,11 @@ namespace Wrench_Radar
             List<string> loParam = null;
             CDBManager oDBManager = new CDBManager(ref moBaton);
             List<SQLClass> loSQLClass = null;
-            String lcErrMsg = String.Empty;
             DataResponse oGetActivityDetailsResponse = new DataResponse();
 
             try
             {
                 oDiagnostics.WrenchDiagnosis();
-                oDBManager = new CDBManager(ref moBaton);
-                oGetActivityDetailsResponse = new DataResponse();
                 loSQLClass = new List<SQLClass>();
                 loSQLClass.Add(new SQLClass { Query = CSQLManager.GetSQL(Modules.Radar, (Int32)CSQLManager.Queries_Radar.GetActivityDetails), TableName = "ACTIVITY_DETAILS" });
                 if (loSQLClass.Count > 0)
@@ -61,8 +58,6 @@ namespace Wrench_Radar
         {
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> loParam = null;
-            CDBManager oDBManager = new CDBManager(ref moBaton);
-            String lcErrMsg = String.Empty;
             List<string> lcFileNames = null;
             DataResponse loDownloadActivityResponse = new DataResponse();
             List<List<BaseDataType>> loRowList = null;
@@ -72,13 +67,10 @@ namespace Wrench_Radar
             String lcSource = String.Empty;
             List<string> loMessage = null;
             string destPathFull = String.Empty;
-            string OldPath = String.Empty;
-            string zipFileLoc = String.Empty;
 
             try
             {
                 oDiagnostics.WrenchDiagnosis();
-                oDBManager = new CDBManager(ref moBaton);
 
                 if (oDownloadErrorlogsRequest == null)
                 {
@@ -94,7 +86,7 @@ namespace Wrench_Radar
                     if ((oDownloadErrorlogsRequest.objectProperties[i].PROPERTY is String) && oDownloadErrorlogsRequest.objectProperties[i].PROPERTY.ToUpper() == "FILE_NAMES")
                     {
 
-                        if (oDownloadErrorlogsRequest.objectProperties[i].PROPERTY_VALUE is string || oDownloadErrorlogsRequest.objectProperties[i].PROPERTY_VALUE is String)
+                        if (oDownloadErrorlogsRequest.objectProperties[i].PROPERTY_VALUE is string)
                         {
                             lcFileNames.Add(oDownloadErrorlogsRequest.objectProperties[i].PROPERTY_VALUE.ToString());
                         }
@@ -141,9 +133,7 @@ namespace Wrench_Radar
                 else if (lcFileNames.Count > 1)
                 {
 
-                    destPathFull = oFileManager.GetTempFilePath();
-
-                    destPathFull = Path.Combine(new string[] { (lcSource + "ErrorLogs" + Path.GetRandomFileName()) });
+                    destPathFull = lcSource + "ErrorLogs" + Path.GetRandomFileName();
 
                     if (!Directory.Exists(destPathFull))
                         Directory.CreateDirectory(destPathFull);
@@ -152,9 +142,6 @@ namespace Wrench_Radar
 
                     for (int i = 0; i < lcFileNames.Count; i++)
                     {
-                        lcSource = destPathFull;
-
-
                         lcSource = Path.Combine(destPathFull, Path.GetFileName(lcFileNames[i]));
                         Int32 copyFileRslt = oFileManager.CopyFile(lcFileNames[i], lcSource, ref loMessage);
 
@@ -176,7 +163,6 @@ namespace Wrench_Radar
 
                 loRowList = new List<List<BaseDataType>>();
                 loColumnList = new List<BaseDataType>();
-                loDownloadActivityResponse = new DataResponse();
                 loColumnValue = new BaseDataType();
                 loColumnValue.FieldName = "FILE_PATH";
                 loColumnValue.Value = lcSource;
@@ -209,7 +195,6 @@ namespace Wrench_Radar
 
                 oFileManager = null;
                 loParam = null;
-                oDBManager = null;
                 lcFileNames = null;
                 loMessage = null;
                 loRowList = null;
@@ -231,7 +216,6 @@ namespace Wrench_Radar
             List<string> loParam = null;
             Boolean llIsAzurePaaS = false;
             List<SQL> loSQL = new List<SQL>();
-            List<string> loFunctions = new List<string>();
             CDBManager oDBManager = null;
             DataSet loResult = new DataSet();
             String lcSQLServerDetails = String.Empty;
@@ -259,7 +243,6 @@ namespace Wrench_Radar
             finally
             {
                 
-                loFunctions = null;
                 loParam = null;
                 oDiagnostics = null;
                 loResult = null;
@@ -278,10 +261,8 @@ namespace Wrench_Radar
             Boolean llRetVal = false;
             Int32 liSecurityLevelNumber = 0;
             List<SQL> loSQL = new List<SQL>();
-            List<string> loFunctions = new List<string>();
             CDBManager oDBManager = null;
             DataSet loResult = new DataSet();
-            String lcSQLServerDetails = String.Empty;
 
             try
             {
@@ -316,7 +297,6 @@ namespace Wrench_Radar
             finally
             {
 
-                loFunctions = null;
                 loParam = null;
                 oDiagnostics = null;
                 loResult = null;
@@ -371,8 +351,6 @@ namespace Wrench_Radar
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> loParam = null;
             ReturnCode loRetVal = ReturnCode.Failure;
-            List<SQL> loSQL = new List<SQL>();
-            List<string> loFunctions = new List<string>();
             CDBManager oDBManager = null;
             string lcSQL = string.Empty;
 
@@ -414,8 +392,6 @@ namespace Wrench_Radar
 
                 loParam = null;
                 oDiagnostics = null;
-                loSQL = null;
-                loFunctions = null;
                 oDBManager = null;
             }
 

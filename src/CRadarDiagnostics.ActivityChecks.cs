@@ -20,8 +20,6 @@ public partial class CRadarDiagnostics
 		// Starts as InternalFault so that the early return for an empty list reports a failure.
 		// Only a successful save at the end sets SUCCESS.
 		Wrench_Shared.CEnumerator.ReturnCode eReturn = Wrench_Shared.CEnumerator.ReturnCode.InternalFault;
-		List<Wrench_DataContract.Utilities.SQL> oSQLInputParams = new List<Wrench_DataContract.Utilities.SQL>();
-		List<string> sInputParameters = new List<string>();		
 		DataSet oDataSetResults = null;
 		DataSet oResults = null;
 		DataRow oNewRow = null;
@@ -48,9 +46,8 @@ public partial class CRadarDiagnostics
 				return eReturn;
 			}
 			oCTools = new Wrench_Utilities.CTools(ref moBaton);
-			oResults = new DataSet();
 			// The schema from GetSchemaActivityProcess must contain an INPUT_MAIN table with the
-			// columns filled below. The DataSet created on the line above is replaced by this one.
+			// columns filled below.
 			oResults = GetSchemaActivityProcess();
 			if (eActivities.Contains(Wrench_Shared.CEnumerator.Radar.Activity.Reindexing))
 			{
@@ -89,7 +86,6 @@ public partial class CRadarDiagnostics
 					{
 						sIssues = "No Issues found";
 					}
-					oNewRow = null;
 					oNewRow = oResults.Tables["INPUT_MAIN"].NewRow();
 					oNewRow["ACTIVITY_ID"] = ((int)Wrench_Shared.CEnumerator.Radar.Activity.Reindexing).ToString();
 					oNewRow["PROCESS_STATUS"] = ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Completed).ToString();
@@ -142,7 +138,6 @@ public partial class CRadarDiagnostics
 								// Unlike the reindexing check, a row is written here only when the
 								// query returns at least one row. An empty result leaves no record
 								// for this activity.
-								oNewRow = null;
 								oNewRow = oResults.Tables["INPUT_MAIN"].NewRow();
 								oNewRow["ACTIVITY_ID"] = ((int)Wrench_Shared.CEnumerator.Radar.Activity.ResourceUtilization).ToString();
 								oNewRow["PROCESS_STATUS"] = ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Completed).ToString();
@@ -207,7 +202,6 @@ public partial class CRadarDiagnostics
 							{
 								sIssues = "No Issues found";
 							}
-							oNewRow = null;
 							oNewRow = oResults.Tables["INPUT_MAIN"].NewRow();
 							oNewRow["ACTIVITY_ID"] = ((int)Wrench_Shared.CEnumerator.Radar.Activity.DBHealthCheck).ToString();
 							oNewRow["PROCESS_STATUS"] = ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Completed).ToString();
@@ -311,7 +305,6 @@ public partial class CRadarDiagnostics
 						{
 							sIssues = "No Issues found";
 						}
-						oNewRow = null;
 						oNewRow = oResults.Tables["INPUT_MAIN"].NewRow();
 						oNewRow["ACTIVITY_ID"] = ((int)Wrench_Shared.CEnumerator.Radar.Activity.DeadLockHealthCheck).ToString();
 						oNewRow["PROCESS_STATUS"] = ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Completed).ToString();
@@ -359,7 +352,6 @@ public partial class CRadarDiagnostics
 								{
 									sIssues = "No Issues found";
 								}
-								oNewRow = null;
 								oNewRow = oResults.Tables["INPUT_MAIN"].NewRow();
 								oNewRow["ACTIVITY_ID"] = ((int)Wrench_Shared.CEnumerator.Radar.Activity.DiskSpace).ToString();
 								oNewRow["PROCESS_STATUS"] = ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Completed).ToString();
@@ -417,7 +409,6 @@ public partial class CRadarDiagnostics
 						{
 							sIssues = "No Issues found";
 						}
-						oNewRow = null;
 						oNewRow = oResults.Tables["INPUT_MAIN"].NewRow();
 						oNewRow["ACTIVITY_ID"] = ((int)Wrench_Shared.CEnumerator.Radar.Activity.SlowExecutingAgentJobs).ToString();
 						oNewRow["PROCESS_STATUS"] = ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Completed).ToString();
@@ -462,7 +453,6 @@ public partial class CRadarDiagnostics
 						{
 							sIssues = "No Issues found";
 						}
-						oNewRow = null;
 						oNewRow = oResults.Tables["INPUT_MAIN"].NewRow();
 						oNewRow["ACTIVITY_ID"] = ((int)Wrench_Shared.CEnumerator.Radar.Activity.MissingIndexes).ToString();
 						oNewRow["PROCESS_STATUS"] = ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Completed).ToString();
@@ -507,7 +497,6 @@ public partial class CRadarDiagnostics
 						{
 							sIssues = "No Issues found";
 						}
-						oNewRow = null;
 						oNewRow = oResults.Tables["INPUT_MAIN"].NewRow();
 						oNewRow["ACTIVITY_ID"] = ((int)Wrench_Shared.CEnumerator.Radar.Activity.TempBackupTables).ToString();
 						oNewRow["PROCESS_STATUS"] = ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Completed).ToString();
@@ -585,7 +574,6 @@ public partial class CRadarDiagnostics
 						{
 							sIssues = "No Issues found";
 						}
-						oNewRow = null;
 						oNewRow = oResults.Tables["INPUT_MAIN"].NewRow();
 						oNewRow["ACTIVITY_ID"] = ((int)Wrench_Shared.CEnumerator.Radar.Activity.DBContents).ToString();
 						oNewRow["PROCESS_STATUS"] = ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Completed).ToString();
@@ -634,7 +622,6 @@ public partial class CRadarDiagnostics
 					{
 						sIssues = "No Issues found";
 					}
-					oNewRow = null;
 					oNewRow = oResults.Tables["INPUT_MAIN"].NewRow();
 					oNewRow["ACTIVITY_ID"] = ((int)Wrench_Shared.CEnumerator.Radar.Activity.VaultUsage).ToString();
 					oNewRow["PROCESS_STATUS"] = ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Completed).ToString();
@@ -684,10 +671,7 @@ public partial class CRadarDiagnostics
 			sArguments = null;
 			oDiag = null;
 			oResults = null;
-			oSQLInputParams = null;
-			sInputParameters = null;
 			oDataSetResults = null;
-			oResults = null;
 
 		}
 		return eReturn;

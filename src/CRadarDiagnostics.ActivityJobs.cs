@@ -24,7 +24,6 @@ namespace Wrench_Radar
         public CEnumerator.ReturnCode ProcessDiagnostics(DataRequest oProcessDiagnosticsRequest)
         {
             List<string> olstArgs = null;
-            CDiagnostics Diagnostics = new CDiagnostics(ref moBaton);
             CEnumerator.ReturnCode eReturnCode = CEnumerator.ReturnCode.GenericFailure;
             List<SQL> lstSQL = new List<SQL>();
             List<String> lstMode = new List<string>();
@@ -65,8 +64,6 @@ namespace Wrench_Radar
                 // consults the stored activity status.
                 if (lstActivity.Count == 0)
                 {
-                    lstMode = new List<string>();
-
                     // The mode fragment is appended to the SQL text returned for
                     // GetActivityStatus, so on Azure PaaS only activities flagged
                     // IS_APPLICABLE_IN_AZURE=1 are returned. Elsewhere an empty fragment leaves
@@ -155,7 +152,6 @@ namespace Wrench_Radar
                 // These references are released on every exit path, including the early return for
                 // a null request.
                 olstArgs = null;
-                Diagnostics = null;
                 oProcessDiagnosticsResult = null;
                 lstMode = null;
                 lstSQL = null;
@@ -175,13 +171,8 @@ namespace Wrench_Radar
         public CEnumerator.ReturnCode ConfigureRadarActivities(ActivityProcess oConfigureRadarActivitiesRequest)
         {
             List<String> olstArgs = null;
-            CDiagnostics Diagnostics = new CDiagnostics(ref moBaton);
             CEnumerator.ReturnCode eReturnCode = CEnumerator.ReturnCode.GenericFailure;
-            List<SQL> lstSQL = new List<SQL>();
-            List<String> lstMode = new List<string>();
             int iActivityId = -1;
-            DataSet oProcessDiagnosticsResult = null;
-            CDBManager oDBManager = null;
             DataRow ActivityHeader = null;
             DataSet dsDataSet = null;
             try
@@ -205,24 +196,13 @@ namespace Wrench_Radar
                 // message 17 is logged and GenericFailure is returned.
                 if (ValidateActivity(iActivityId) == CEnumerator.ReturnCode.SUCCESS)
                 {
-                    ActivityHeader = null;
-                    dsDataSet = new DataSet();
                     dsDataSet = GetSchemaActivities();
                     // GetSchemaActivities must return a DataSet with an INPUT_MAIN table whose
                     // columns include every name assigned below, or the indexer throws.
                     ActivityHeader = dsDataSet.Tables["INPUT_MAIN"].NewRow();
-                    oDBManager = new CDBManager(ref moBaton);
 
                     #region INPUT CONSTRUCTION 
                     //INPUT STORAGE
-
-                    if (oConfigureRadarActivitiesRequest.ActivityHeader != null && oConfigureRadarActivitiesRequest.ActivityHeader.ACTIVITY_ID != null)
-                    {
-                        iActivityId = int.Parse(oConfigureRadarActivitiesRequest.ActivityHeader.ACTIVITY_ID.ToString());
-                    }
-
-
-                    oProcessDiagnosticsResult = new DataSet();
 
                     //Input construction for procedure
                     if (oConfigureRadarActivitiesRequest.ActivityHeader != null && oConfigureRadarActivitiesRequest.ActivityHeader.ACTIVITY_MODE != null)
@@ -321,11 +301,6 @@ namespace Wrench_Radar
             finally
             {
                 olstArgs = null;
-                Diagnostics = null;
-                oProcessDiagnosticsResult = null;
-                lstMode = null;
-                lstSQL = null;
-                oDBManager = null;
                 ActivityHeader = null;
                 dsDataSet = null;
             }

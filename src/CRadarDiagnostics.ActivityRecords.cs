@@ -183,7 +183,6 @@ namespace Wrench_Radar
         private CEnumerator.ReturnCode ResetActivityProcess(ref DataSet oDsInput)
         {
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
-            CDBManager oDBManager = new CDBManager(ref moBaton);
             CEnumerator.ReturnCode nReturnCode = CEnumerator.ReturnCode.Failure;
             List<string> odicMessagePlaceHolders = null;
 
@@ -317,7 +316,6 @@ namespace Wrench_Radar
             List<string> oStringListSQLParams = null;
             string sSQL = string.Empty;
             string sId = string.Empty;
-            string sNextRadarProcessId = string.Empty;
             string sProcessId = string.Empty;
             string sTableName = string.Empty;
             int nId = -1;
@@ -347,7 +345,6 @@ namespace Wrench_Radar
                 oStringListSQLParams.Add(iIdentifierCount.ToString());
                 sSQL = CSQLManager.GetSQL(CEnumerator.Modules.Diagnostics, 1035, oStringListSQLParams);
 
-                oDTIdentifier = new DataTable();
                 // Runs outside the caller's transaction. A rollback elsewhere therefore does not
                 // undo the counter advance, and a number handed out once is not handed out again.
                 if (oDBManager.SQLOutOfTrans(sSQL, ref oDTIdentifier) != CEnumerator.ReturnCode.Success)

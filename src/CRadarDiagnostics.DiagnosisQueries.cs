@@ -21,8 +21,6 @@ namespace Wrench_Radar
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oParamNames = null;
             CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
-            List<SQL> oLstSQL = new List<SQL>();
-       
             List<string> oLstFilterValues = new List<string>();
             CDBManager oDBManager = null;
             string sSQL = string.Empty;
@@ -32,8 +30,6 @@ namespace Wrench_Radar
                 oDBManager = new CDBManager(ref moBaton);
 
                 oDiagnostics.WrenchDiagnosis(CEnumerator.DiagnosisTrigger.screensubmit);
-
-                oLstFilterValues = new List<string>();
 
                 if (IsAzurePaaS())
                 {
@@ -52,7 +48,7 @@ namespace Wrench_Radar
                 if ((oDsWrenchDBDetails!=null) && 
                     (oDsWrenchDBDetails.Tables.Count > 0) && oDsWrenchDBDetails.Tables[0].Rows.Count > 0)
                 {
-                    ioResult = CEnumerator.ReturnCode.Success; ;
+                    ioResult = CEnumerator.ReturnCode.Success;
                 }
 
 
@@ -68,7 +64,6 @@ namespace Wrench_Radar
             {
                 oParamNames = null;
                 oDiagnostics = null;
-                oLstSQL = null;
                 oLstFilterValues = null;
                 oDBManager = null;
             }
@@ -83,9 +78,6 @@ namespace Wrench_Radar
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oParamNames = null;
             CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
-            List<SQL> oLstSQL = new List<SQL>();
-
-            List<string> SFilterValues = new List<string>();
             CDBManager oDBManager = null;
             string sSQL = string.Empty;
             oDsDiskSpaceDetails = new DataSet();
@@ -110,7 +102,7 @@ namespace Wrench_Radar
                 if ((oDsDiskSpaceDetails!=null) &&  
                     (oDsDiskSpaceDetails.Tables.Count > 0) && oDsDiskSpaceDetails.Tables[0].Rows.Count > 0)
                 {
-                    ioResult = CEnumerator.ReturnCode.Success; ;
+                    ioResult = CEnumerator.ReturnCode.Success;
                 }
 
             }
@@ -125,8 +117,6 @@ namespace Wrench_Radar
             {
                 oParamNames = null;
                 oDiagnostics = null;
-                oLstSQL = null;
-                SFilterValues = null;
                 oDBManager = null;
             }
             return ioResult;
@@ -141,7 +131,6 @@ namespace Wrench_Radar
             List<string> oParamNames = null;
             CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
             List<SQL> oLstSQL = new List<SQL>();
-            List<string> SFilterValues = new List<string>();
             CDBManager oDBManager = null;
             try
             {                
@@ -152,7 +141,7 @@ namespace Wrench_Radar
                     {
                         oDiagnostics.WrenchDiagnosis(CEnumerator.DiagnosisTrigger.screensubmit);
 
-                        oLstSQL = new List<SQL>(); ;
+                        oLstSQL = new List<SQL>();
                         oDBManager = new CDBManager(ref moBaton);
 
                         oLstSQL.Add(new SQL { Query = CSQLManager.GetSQL(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 3) });
@@ -163,7 +152,7 @@ namespace Wrench_Radar
                             moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 8), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                             return ioResult;
                         }
-                        ioResult = CEnumerator.ReturnCode.Success; ;
+                        ioResult = CEnumerator.ReturnCode.Success;
                     }
                     else
                     {
@@ -191,7 +180,6 @@ namespace Wrench_Radar
                 oParamNames = null;
                 oDiagnostics = null;
                 oLstSQL = null;
-                SFilterValues = null;
                 oDBManager = null;
             }
             return ioResult;
@@ -207,12 +195,11 @@ namespace Wrench_Radar
             CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
             List<SQL> oLstSQL = null;
             CDBManager oDBManager = null;
-            List<string> oLstFilterValues = new List<string>();
             try
             {
 				oDiagnostics.WrenchDiagnosis(CEnumerator.DiagnosisTrigger.screensubmit);
 
-                oLstSQL = new List<SQL>(); ;
+                oLstSQL = new List<SQL>();
 
                 oDBManager = new CDBManager(ref moBaton);
 
@@ -223,7 +210,7 @@ namespace Wrench_Radar
                     return ioResult;
                 }
 
-                ioResult = CEnumerator.ReturnCode.Success; ;
+                ioResult = CEnumerator.ReturnCode.Success;
             }
             catch (Exception ex)
             {
@@ -251,7 +238,6 @@ namespace Wrench_Radar
             List<string> oParamNames = null;
             CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
             List<SQL> oLstSQL = new List<SQL>();
-            List<string> oLstFilterValues = new List<string>();
             CDBManager oDBManager = null;
             List<string> SFilterValues = null;
             try
@@ -265,7 +251,7 @@ namespace Wrench_Radar
                         SFilterValues = new List<string>();
                         oDiagnostics.WrenchDiagnosis(CEnumerator.DiagnosisTrigger.screensubmit);
 
-                        oLstSQL = new List<SQL>(); ;
+                        oLstSQL = new List<SQL>();
 
                         SFilterValues.Add(SFilterCondition);
                         oDBManager = new CDBManager(ref moBaton);
@@ -309,7 +295,6 @@ namespace Wrench_Radar
                 oDiagnostics = null;
                 oLstSQL = null;
                 oDBManager = null;
-                oLstFilterValues = null;
                 SFilterValues = null;
             }
             return ioResult;
@@ -338,7 +323,7 @@ namespace Wrench_Radar
                         SFilterValues = new List<string>();
                         oDiagnostics.WrenchDiagnosis(CEnumerator.DiagnosisTrigger.screensubmit);
 
-                        oLstSQL = new List<SQL>(); ;
+                        oLstSQL = new List<SQL>();
 
                         SFilterValues.Add(SFilterCondition);
                         oDBManager = new CDBManager(ref moBaton);
@@ -348,7 +333,7 @@ namespace Wrench_Radar
 
                         if (oDsSQLJobScheduleDetails.Tables.Count > 0)
                         {
-                            ioResult = CEnumerator.ReturnCode.Success; ;
+                            ioResult = CEnumerator.ReturnCode.Success;
                         }
                         else
                         {
@@ -411,7 +396,7 @@ namespace Wrench_Radar
                         SFilterValues = new List<string>();
                         oDiagnostics.WrenchDiagnosis(CEnumerator.DiagnosisTrigger.screensubmit);
 
-                        oLstSQL = new List<SQL>(); ;
+                        oLstSQL = new List<SQL>();
 
                         SFilterValues.Add(SFilterCondition);
                         oDBManager = new CDBManager(ref moBaton);
@@ -421,7 +406,7 @@ namespace Wrench_Radar
 
                         // A failed query leaves the set without tables.
                         if (oDsMissingIndexAnalysis.Tables.Count > 0)
-                            ioResult = CEnumerator.ReturnCode.Success; ;
+                            ioResult = CEnumerator.ReturnCode.Success;
                     }
                     else
                     {
@@ -476,7 +461,7 @@ namespace Wrench_Radar
                         SFilterValues = new List<string>();
                         oDiagnostics.WrenchDiagnosis(CEnumerator.DiagnosisTrigger.screensubmit);
 
-                        oLstSQL = new List<SQL>(); ;
+                        oLstSQL = new List<SQL>();
 
                         SFilterValues.Add(SFilterCondition);
                         oDBManager = new CDBManager(ref moBaton);
@@ -485,7 +470,7 @@ namespace Wrench_Radar
                         oDsTemporaryTablesAnalysis = oDBManager.GetData(oLstSQL);
 
                         if (oDsTemporaryTablesAnalysis.Tables.Count > 0)
-                            ioResult = CEnumerator.ReturnCode.Success; ;
+                            ioResult = CEnumerator.ReturnCode.Success;
                     }
                     else
                     {
@@ -537,8 +522,6 @@ namespace Wrench_Radar
                 oDiagnostics.WrenchDiagnosis(CEnumerator.DiagnosisTrigger.screensubmit);
                 oDsReindexList = new DataSet();
 
-                oDBManager = new CDBManager(ref moBaton);
-
                 oLstSQL = new List<SQL>();
                 SFilterValues = new List<string>();
                 SFilterValues.Add("");
@@ -548,7 +531,7 @@ namespace Wrench_Radar
                 if (oLstSQL.Count > 0)
                     oDsReindexList = oDBManager.GetData(oLstSQL);
                 if (oDsReindexList.Tables.Count > 0)
-                    ioResult = CEnumerator.ReturnCode.Success; ;
+                    ioResult = CEnumerator.ReturnCode.Success;
             }
             catch (Exception ex)
             {

@@ -30,7 +30,6 @@ namespace Wrench_Radar
             CDBManager oDiagnosticDBManager = new CDBManager(ref moBaton);
 
             List<SQL> lstSQL = null;
-            string sFilter = string.Empty;
             List<int> lstDiagnosisNo = null;
             DataResponse oResponse = new DataResponse();
             DataSet oResultSet = null;
@@ -42,8 +41,6 @@ namespace Wrench_Radar
                 // The diagnosis runs before the request is checked, so it still happens when the
                 // request is null and the call returns with an error.
                 oDiagnosticManager.WrenchDiagnosis(default(CEnumerator.DiagnosisTrigger));
-
-                oDiagnosticDBManager = new CDBManager(ref moBaton);
 
                 if (oGetDiagnosticsDetailsRequest == null)
                 {
@@ -73,7 +70,6 @@ namespace Wrench_Radar
                     }
                 }
 
-                oDiagnosticDBManager = new CDBManager(ref moBaton);
                 oResultSet = new DataSet();
 
                 // A null selection runs every diagnosis. An empty list runs none, and the response
@@ -335,12 +331,7 @@ namespace Wrench_Radar
                 lstSQL = null;
                 oResultSet = null;
                 oSet = null;
-                
-
-                lstSQL = null;
                 lstDiagnosisNo = null;
-                oResultSet = null;
-                oSet = null;
 
                 
 

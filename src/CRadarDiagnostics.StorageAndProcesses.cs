@@ -33,7 +33,6 @@ namespace Wrench_Radar
         public Wrench_Shared.CEnumerator.ReturnCode GetErrorLogDetails(ref DataSet oDsResults, int iErrorLogType = 1, DateTime? dDateFrom = null, DateTime? dDateTo = null)
         {
 
-            CDiagnostics moDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oList = null;
 
             CDBManager oDBMngr = new CDBManager(ref moBaton);
@@ -79,7 +78,6 @@ namespace Wrench_Radar
                 // relies on the column definition produced by AddInputDataColumn, since a null or
                 // repeated key value would make Rows.Add throw.
                 oDsResults.Tables[0].PrimaryKey = new DataColumn[] { oDsResults.Tables[0].Columns["SL_NO"] };
-                oDrAddWFLdTranHdr = null;
                 iErrorCount = 0;
 
                 // The directory is relative to the application base folder and must already exist.
@@ -128,7 +126,6 @@ namespace Wrench_Radar
                             }
                         }
                         
-                        oDrAddWFLdTranHdr = null;
                         oDrAddWFLdTranHdr = oDsResults.Tables[0].NewRow();
                         oDrAddWFLdTranHdr["FILE_FULL_NAME"] = oFileInfo.FullName;
                         oDrAddWFLdTranHdr["EXTENSION"] = oFileInfo.Extension;
@@ -228,10 +225,6 @@ namespace Wrench_Radar
             List<string> oList = null;
             CEnumerator.ReturnCode eRetVal = CEnumerator.ReturnCode.GenericError;
 
-            List<SQL> oListSQLPars = new List<SQL>();
-            List<string> oListParam = new List<string>();
-            CDBManager oDBMngr = null;
-            string sSQL = string.Empty;
             decimal dTotalTempSizeGB = -1;
             decimal dTotalSpaceInTmpDrive = -1;
             decimal dTotalFreeSpaceInTmpDrive = -1;
@@ -243,12 +236,8 @@ namespace Wrench_Radar
             CTools oTools = null;
             DataTable oDTVaultUsage = null;
             DataRow oDrVaultUsage;
-            string sFileSizeUnit = string.Empty;
             try
             {
-                oDBMngr = new CDBManager(ref moBaton);
-
-
                 moDiagnostics.WrenchDiagnosis(CEnumerator.DiagnosisTrigger.TRIGGER_DATABASE_OPR);
 
                 oTools = new CTools(ref moBaton);
@@ -302,7 +291,6 @@ namespace Wrench_Radar
 
                     #endregion
 
-                    oDrVaultUsage = null;
                     oDrVaultUsage = oDsVaultUsageDetails.Tables[0].NewRow();
 
                     // The row is written with vault type 1, the temp vault, for iVaultType 1 or
@@ -344,9 +332,6 @@ namespace Wrench_Radar
             {
                 oList = null;
                 moDiagnostics = null;
-                oListSQLPars = null;
-                oListParam = null;
-                oDBMngr = null;
 
             }
             return eRetVal;
@@ -365,7 +350,7 @@ namespace Wrench_Radar
 
             CDiagnostics moDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oList = null;
-            CEnumerator.ReturnCode eRetVal = CEnumerator.ReturnCode.GenericError; // -1;
+            CEnumerator.ReturnCode eRetVal = CEnumerator.ReturnCode.GenericError;
             List<SQL> oListSQLPars = new List<SQL>();
             List<string> oListParam = new List<string>();
             CDBManager oDBMngr = null;
@@ -403,8 +388,6 @@ namespace Wrench_Radar
                             // collection throws and is handled by the catch.
                             if (oDS.Tables != null && oDS.Tables[0].Rows.Count > 0)
                             {
-                                oListSQLPars = new List<SQL>();
-                                oListParam = new List<string>();
                                 sSQL = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CSQLManager.Queries_Radar.SQL_ALTER_FLAG_FOR_WRENCH_PERFORMANCE_MONITOR_ON);
 
                                 // The ALTER runs outside a transaction, which statements of this
@@ -424,9 +407,6 @@ namespace Wrench_Radar
                         }
                         else if (ActivateOrDeactivate == 2)
                         {
-                            oListSQLPars = new List<SQL>();
-                            oListParam = new List<string>();
-
                             sSQL = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CSQLManager.Queries_Radar.SQL_ALTER_FLAG_FOR_WRENCH_PERFORMANCE_MONITOR_OFF);
 
                             if (oDBMngr.SQLOutOfTrans(sSQL, ref oDT) != CEnumerator.ReturnCode.Success)
@@ -480,7 +460,6 @@ namespace Wrench_Radar
             CDiagnostics moDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oList = null;
             CEnumerator.ReturnCode eRetVal = CEnumerator.ReturnCode.GenericError;
-            string sSQL = string.Empty;
 
             try
             {

@@ -41,7 +41,6 @@ namespace Wrench_Radar
             string nProcessProgressInfo = string.Empty;
             string EndDateTime = string.Empty;
             DataSet oIndexList = null;
-            DataSet oActivityProcess = null;
             DataSet oActiveCommands = null;
             DataSet oMCUProjectState = null;
             DataSet oMainDs = null;
@@ -98,7 +97,6 @@ namespace Wrench_Radar
                 oMCUProjectState = new DataSet();
                 CSQLManager.MakeParm(ref oMCUProjectState, "ACTIVITY_ID", Wrench_Shared.CEnumerator.DBManager.DataTypes.eLong, "1", DBOperators.eEqual);
                 CSQLManager.MakeParm(ref oMCUProjectState, "PROCESS_STATUS", Wrench_Shared.CEnumerator.DBManager.DataTypes.eLong, ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Running).ToString(), DBOperators.eEqual);
-                oDBManager = new CDBManager(ref moBaton);
                 oDBManager.GetFieldValue("RADAR_ACTIVITY_PROCESS", "RADAR_PROCESS_ID", ref nSessionID, oMCUProjectState);
                 if (nSessionID > 0)
                 {
@@ -113,10 +111,10 @@ namespace Wrench_Radar
                     for (var i = 0; i < oCommands.Count; i++)
                     {
                         if (oIndexList.Tables.Count == 0 || !oIndexList.Tables[0].Rows.Cast<DataRow>().Any(r => r["QUERY"].ToString() == oCommands[i])
-                            || oDBManager.ExecuteSQL(oCommands[i].ToString()) == Wrench_Shared.CEnumerator.ReturnCode.eFailed)
+                            || oDBManager.ExecuteSQL(oCommands[i]) == Wrench_Shared.CEnumerator.ReturnCode.eFailed)
                         {
                             MessageParameters = new List<string>();
-                            nIndexName = oCommands[i].ToString() + "\n";
+                            nIndexName = oCommands[i] + "\n";
                             nReturnValue = Wrench_Shared.CEnumerator.ReturnCode.eFailed;
                             nTaskResult = Wrench_Shared.CEnumerator.ReturnCode.eFailed;
                             MessageParameters.Add(nIndexName);
@@ -146,8 +144,6 @@ namespace Wrench_Radar
                         nReturnValue = Wrench_Shared.CEnumerator.ReturnCode.eSuccess;
                         return nReturnValue;
                     }
-                    oMainDs = new DataSet();
-                    oRow = null;
                     // Inserting a new Activity Process
                     oMainDs = GetSchemaActivityProcess();
                     oRow = oMainDs.Tables["INPUT_MAIN"].NewRow();
@@ -171,7 +167,7 @@ namespace Wrench_Radar
                         if (oDBManager.ExecuteSQL(nQuery) == Wrench_Shared.CEnumerator.ReturnCode.eFailed)
                         {
                             nTableName = oIndexList.Tables["REINDEXING_LIST"].Rows[i]["TABLE_NAME"].ToString()
-                            + "." + oIndexList.Tables["REINDEXING_LIST"].Rows[i]["INDEX_NAME"].ToString().ToString() + "\n";
+                            + "." + oIndexList.Tables["REINDEXING_LIST"].Rows[i]["INDEX_NAME"].ToString() + "\n";
                             MessageParameters = new List<string>();
                             MessageParameters.Add(nTableName);
                             moBaton.Messages.Add(CMsgManager.GetMessage(Wrench_Shared.CEnumerator.Modules.eRadar,
@@ -192,9 +188,6 @@ namespace Wrench_Radar
                         {
                             nProcessProgressInfo = nWeightage.ToString() + "% Completed";
                         }
-                        oMainDs = new DataSet();
-                        oRow = null;
-                        oMainDs = new DataSet();
                         oMainDs = GetSchemaActivityProcess();
                         oRow = oMainDs.Tables["INPUT_MAIN"].NewRow();
                         oRow["RADAR_PROCESS_ID"] = nSessionID.ToString();
@@ -210,10 +203,7 @@ namespace Wrench_Radar
                         }
 
                     }
-                    oMainDs = new DataSet();
-                    oRow = null;
                     EndDateTime = oTools.GetDate(Wrench_Shared.CEnumerator.TimeAccuracy.eDateAndTimeWithMinuteAccuracy, false, Wrench_Shared.CEnumerator.Utilities.CustomDateFormat.eDateAndTimeWithMinuteAccuracyDateInPrevioustime);
-                    oMainDs = new DataSet();
                     oMainDs = GetSchemaActivityProcess();
                     oRow = oMainDs.Tables["INPUT_MAIN"].NewRow();
                     oRow["RADAR_PROCESS_ID"] = nSessionID.ToString();
@@ -255,7 +245,6 @@ namespace Wrench_Radar
                 moSQLs = null;
                 oIndexList = null;
                 oActiveCommands = null;
-                oActivityProcess = null;
                 oMCUProjectState = null;
                 oMainDs = null;
                 CurrentUserParams = null;
