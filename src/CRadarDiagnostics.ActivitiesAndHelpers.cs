@@ -64,7 +64,7 @@ namespace Wrench_Radar
             List<BaseDataType> loColumnList = null;
             BaseDataType loColumnValue = null;
             CFileManager oFileManager;
-            String lcSource = String.Empty;
+            String lcFilePath = String.Empty;
             List<string> loMessage = null;
             string destPathFull = String.Empty;
 
@@ -112,14 +112,14 @@ namespace Wrench_Radar
                 }
 
                 oFileManager = new CFileManager(ref moBaton);
-                lcSource = oFileManager.GetTempFilePath();
+                lcFilePath = oFileManager.GetTempFilePath();
 
                 if (lcFileNames.Count == 1)
                 {
 
-                    lcSource = Path.Combine(lcSource, DateTime.Now.ToString("yy_MMMM_dd_hhmmss_") + Path.GetRandomFileName() + ".txt");
+                    lcFilePath = Path.Combine(lcFilePath, DateTime.Now.ToString("yy_MMMM_dd_hhmmss_") + Path.GetRandomFileName() + ".txt");
 
-                    Int32 copyFileRslt = oFileManager.CopyFile(lcFileNames[0], lcSource, ref loMessage);
+                    Int32 copyFileRslt = oFileManager.CopyFile(lcFileNames[0], lcFilePath, ref loMessage);
 
                     if (copyFileRslt != 1)
                     {
@@ -133,7 +133,7 @@ namespace Wrench_Radar
                 else if (lcFileNames.Count > 1)
                 {
 
-                    destPathFull = lcSource + "ErrorLogs" + Path.GetRandomFileName();
+                    destPathFull = lcFilePath + "ErrorLogs" + Path.GetRandomFileName();
 
                     if (!Directory.Exists(destPathFull))
                         Directory.CreateDirectory(destPathFull);
@@ -142,8 +142,8 @@ namespace Wrench_Radar
 
                     for (int i = 0; i < lcFileNames.Count; i++)
                     {
-                        lcSource = Path.Combine(destPathFull, Path.GetFileName(lcFileNames[i]));
-                        Int32 copyFileRslt = oFileManager.CopyFile(lcFileNames[i], lcSource, ref loMessage);
+                        lcFilePath = Path.Combine(destPathFull, Path.GetFileName(lcFileNames[i]));
+                        Int32 copyFileRslt = oFileManager.CopyFile(lcFileNames[i], lcFilePath, ref loMessage);
 
                         if (copyFileRslt != 1)
                         {
@@ -157,7 +157,7 @@ namespace Wrench_Radar
                     string zipPath = destPathFull + ".zip";
 
                     System.IO.Compression.ZipFile.CreateFromDirectory(destPathFull, zipPath);
-                    lcSource = zipPath;
+                    lcFilePath = zipPath;
 
                 }
 
@@ -165,7 +165,7 @@ namespace Wrench_Radar
                 loColumnList = new List<BaseDataType>();
                 loColumnValue = new BaseDataType();
                 loColumnValue.FieldName = "FILE_PATH";
-                loColumnValue.Value = lcSource;
+                loColumnValue.Value = lcFilePath;
                 loColumnValue.ValueType = (Int32)DataType.String;
                 loColumnList.Add(loColumnValue);
                 loRowList.Add(loColumnList);
@@ -258,7 +258,7 @@ namespace Wrench_Radar
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> loParam = null;
             Boolean llCanPerformActivity = false;
-            Boolean llRetVal = false;
+            Boolean llIsDatabaseAdmin = false;
             Int32 liSecurityLevelNumber = 0;
             List<SQL> loSQL = new List<SQL>();
             CDBManager oDBManager = null;
@@ -272,7 +272,7 @@ namespace Wrench_Radar
                 loResult = oDBManager.GetData(loSQL, false);
                 if (loResult.Tables[0].Rows.Count > 0)
                 {
-                    llRetVal = true;
+                    llIsDatabaseAdmin = true;
                 }
 
                 if ((Int32)oDBManager.GetFieldValue<Int32>("RADAR_ACTIVITIES", "DB_SECURITY_LEVEL", ref liSecurityLevelNumber, null) == -1)
@@ -283,7 +283,7 @@ namespace Wrench_Radar
                 {
                     llCanPerformActivity = true;
                 }
-                else if(liSecurityLevelNumber == 0 && llRetVal)
+                else if(liSecurityLevelNumber == 0 && llIsDatabaseAdmin)
                 {
                     llCanPerformActivity = true;
                 }

@@ -29,7 +29,7 @@ public partial class CRadarDiagnostics
 		int iRecordCount = 0;
 		Wrench_Utilities.CTools oCTools = null;
 		string sFilter = string.Empty;
-		int iDHS = -1;
+		int iConfigExists = -1;
 		try
 		{
 			oDiag.WrenchDiagnosis(Wrench_Shared.CEnumerator.DiagnosisTrigger.ActivityCommand);
@@ -244,10 +244,10 @@ public partial class CRadarDiagnostics
 						sIssues = string.Empty;
 						if (GetDeadlockMonitorConfigDetails(ref oDataSetResults) == Wrench_Shared.CEnumerator.ReturnCode.SUCCESS)
 						{
-							// If CONFIG_EXIST is not a number, TryParse sets iDHS to 0, which is
+							// If CONFIG_EXIST is not a number, TryParse sets iConfigExists to 0, which is
 							// then reported as a missing session. Rows[0] is read without checking
 							// the row count, so an empty result throws.
-							int.TryParse(oDataSetResults.Tables[0].Rows[0]["CONFIG_EXIST"].ToString(), out iDHS);
+							int.TryParse(oDataSetResults.Tables[0].Rows[0]["CONFIG_EXIST"].ToString(), out iConfigExists);
 							// int.Parse throws on a null or non-numeric TRACE_STATUS, which sends
 							// the run to the catch block. Only the value 0 is reported as the
 							// trace flag being off.
@@ -256,9 +256,9 @@ public partial class CRadarDiagnostics
 								sIssues = "Traceflag is OFF, Run DBCC TRACEON(1222,-1) to Turn ON \n";
 							}
 							// The result set is cleared here so the next query can fill it. When
-							// iDHS is 0, that query is skipped.
+							// iConfigExists is 0, that query is skipped.
 							oDataSetResults = null;
-							if (iDHS == 0)
+							if (iConfigExists == 0)
 							{
 								sIssues = sIssues + "Wrench Deadlock monitoring health session does not exists \n";
 							}

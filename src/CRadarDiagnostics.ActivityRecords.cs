@@ -27,7 +27,7 @@ namespace Wrench_Radar
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             CDBManager oDBManager = new CDBManager(ref moBaton);
             CEnumerator.ReturnCode nReturnCode = CEnumerator.ReturnCode.Failure;
-            List<string> odicMessagePlaceHolders = null;
+            List<string> lstMessageArgs = null;
             DataSet oDataSet = null;
             List<string> oSQL = null;
             int iProcessId = -1;
@@ -93,9 +93,9 @@ namespace Wrench_Radar
             {
                 // Any exception is turned into message 1 carrying the exception text, and the
                 // method returns Failure.
-                odicMessagePlaceHolders = new List<string>();
-                odicMessagePlaceHolders.Add(exp.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, 1, odicMessagePlaceHolders, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Error);
+                lstMessageArgs = new List<string>();
+                lstMessageArgs.Add(exp.Message);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, 1, lstMessageArgs, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Error);
             }
             
             return nReturnCode;
@@ -111,7 +111,7 @@ namespace Wrench_Radar
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             CDBManager oDBManager = new CDBManager(ref moBaton);
             CEnumerator.ReturnCode nReturnCode = CEnumerator.ReturnCode.Failure;
-            List<string> odicMessagePlaceHolders = null;
+            List<string> lstMessageArgs = null;
             DataSet oDataSet = null;
             List<string> oSQL = null;
             int iActivityId = -1;
@@ -168,9 +168,9 @@ namespace Wrench_Radar
             }
             catch (Exception exp)
             {
-                odicMessagePlaceHolders = new List<string>();
-                odicMessagePlaceHolders.Add(exp.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, 1, odicMessagePlaceHolders, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Error);
+                lstMessageArgs = new List<string>();
+                lstMessageArgs.Add(exp.Message);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, 1, lstMessageArgs, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Error);
             }
 
             return nReturnCode;
@@ -184,7 +184,7 @@ namespace Wrench_Radar
         {
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             CEnumerator.ReturnCode nReturnCode = CEnumerator.ReturnCode.Failure;
-            List<string> odicMessagePlaceHolders = null;
+            List<string> lstMessageArgs = null;
 
             try
             {
@@ -195,14 +195,14 @@ namespace Wrench_Radar
             }
             catch (Exception exp)
             {
-                odicMessagePlaceHolders = new List<string>();
-                odicMessagePlaceHolders.Add(exp.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, 1, odicMessagePlaceHolders, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Error);
+                lstMessageArgs = new List<string>();
+                lstMessageArgs.Add(exp.Message);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, 1, lstMessageArgs, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Error);
             }
             finally
             {
                 oDiagnostics = null;
-                odicMessagePlaceHolders = null;
+                lstMessageArgs = null;
             }
             return nReturnCode;
         }
@@ -316,7 +316,7 @@ namespace Wrench_Radar
             List<string> oStringListSQLParams = null;
             string sSQL = string.Empty;
             string sId = string.Empty;
-            string sProcessId = string.Empty;
+            string sCounterColumn = string.Empty;
             string sTableName = string.Empty;
             int nId = -1;
             int nNextId = -1;
@@ -335,13 +335,13 @@ namespace Wrench_Radar
                 switch ( eIdentifiers )
                 {
                     case CEnumerator.Radar.Identifiers.PROCESS_ID:
-                        sProcessId = "NEXT_RADAR_PROCESS_ID";
+                        sCounterColumn = "NEXT_RADAR_PROCESS_ID";
                         break;
                     
                 }
                 oStringListSQLParams = new List<string>();
                 oStringListSQLParams.Add(sTableName);
-                oStringListSQLParams.Add(sProcessId);
+                oStringListSQLParams.Add(sCounterColumn);
                 oStringListSQLParams.Add(iIdentifierCount.ToString());
                 sSQL = CSQLManager.GetSQL(CEnumerator.Modules.Diagnostics, 1035, oStringListSQLParams);
 

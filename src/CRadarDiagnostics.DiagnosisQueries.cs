@@ -20,7 +20,7 @@ namespace Wrench_Radar
         {
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oParamNames = null;
-            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
+            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.GenericError;
             List<string> oLstFilterValues = new List<string>();
             CDBManager oDBManager = null;
             string sSQL = string.Empty;
@@ -77,7 +77,7 @@ namespace Wrench_Radar
         {
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oParamNames = null;
-            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
+            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.GenericError;
             CDBManager oDBManager = null;
             string sSQL = string.Empty;
             oDsDiskSpaceDetails = new DataSet();
@@ -129,7 +129,7 @@ namespace Wrench_Radar
         {
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oParamNames = null;
-            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
+            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.GenericError;
             List<SQL> oLstSQL = new List<SQL>();
             CDBManager oDBManager = null;
             try
@@ -192,7 +192,7 @@ namespace Wrench_Radar
         {
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oParamNames = null;
-            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
+            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.GenericError;
             List<SQL> oLstSQL = null;
             CDBManager oDBManager = null;
             try
@@ -232,11 +232,11 @@ namespace Wrench_Radar
         /// <summary>
         /// Function to get Deadlock details  
         /// </summary>
-        private CEnumerator.ReturnCode GetDeadLockDetails(string SFilterCondition, ref DataSet oDsDeadLockDeatails)
+        private CEnumerator.ReturnCode GetDeadLockDetails(string SFilterCondition, ref DataSet oDsDeadLockDetails)
         {
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oParamNames = null;
-            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
+            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.GenericError;
             List<SQL> oLstSQL = new List<SQL>();
             CDBManager oDBManager = null;
             List<string> SFilterValues = null;
@@ -257,9 +257,9 @@ namespace Wrench_Radar
                         oDBManager = new CDBManager(ref moBaton);
 
                         oLstSQL.Add(new SQL { Query = CSQLManager.GetSQL(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 11, SFilterValues) });
-                        oDsDeadLockDeatails = oDBManager.GetData(oLstSQL);
+                        oDsDeadLockDetails = oDBManager.GetData(oLstSQL);
 
-                        if (oDsDeadLockDeatails.Tables.Count > 0)
+                        if (oDsDeadLockDetails.Tables.Count > 0)
                         {
                             ioResult = CEnumerator.ReturnCode.Success;
                         }
@@ -307,7 +307,7 @@ namespace Wrench_Radar
         {
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oParamNames = null;
-            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
+            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.GenericError;
             List<SQL> oLstSQL = new List<SQL>();
         
             List<string> SFilterValues = new List<string>();
@@ -379,7 +379,7 @@ namespace Wrench_Radar
         {
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oParamNames = null;
-            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
+            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.GenericError;
             List<SQL> oLstSQL = new List<SQL>();
 
             List<string> SFilterValues = new List<string>();
@@ -445,7 +445,7 @@ namespace Wrench_Radar
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oParamNames = null;
 
-            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
+            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.GenericError;
             List<SQL> oLstSQL = new List<SQL>();
 
             List<string> SFilterValues = new List<string>();
@@ -505,15 +505,15 @@ namespace Wrench_Radar
         /// <summary>
         /// Get the List of Tables to Reindex
         /// </summary>
-        /// <param name="sFilterConditoion">string</param>
+        /// <param name="sFilterCondition">string</param>
         /// <param name="oDsReindexList">DataSet</param>
         /// <returns> CEnumerator.ReturnCode</returns>
-        private CEnumerator.ReturnCode GetReIndexingList(string sFilterConditoion,ref DataSet oDsReindexList)
+        private CEnumerator.ReturnCode GetReIndexingList(string sFilterCondition,ref DataSet oDsReindexList)
         {
             CDiagnostics oDiagnostics = new CDiagnostics(ref moBaton);
             List<string> oParamNames = null;
             CDBManager oDBManager = new CDBManager(ref moBaton);
-            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.Defalt;
+            CEnumerator.ReturnCode ioResult = CEnumerator.ReturnCode.GenericError;
             List<SQL> oLstSQL = null;
             List<string> SFilterValues = null;
 
@@ -525,7 +525,7 @@ namespace Wrench_Radar
                 oLstSQL = new List<SQL>();
                 SFilterValues = new List<string>();
                 SFilterValues.Add("");
-                SFilterValues.Add(sFilterConditoion);
+                SFilterValues.Add(sFilterCondition);
                 oLstSQL.Add(new SQL { Query = CSQLManager.GetSQL(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 1, SFilterValues) });
 
                 if (oLstSQL.Count > 0)

@@ -38,11 +38,11 @@ namespace Wrench_Radar
             CDBManager oDBMngr = new CDBManager(ref moBaton);
 
             CEnumerator.ReturnCode eRetVal = CEnumerator.ReturnCode.GenericError;
-            string oFilePath = string.Empty;
+            string sFolderPath = string.Empty;
             CTools oTools = null;
-            DataTable oDtAddWFLdTranHdr = null;
+            DataTable oDtErrorLogs = null;
             System.IO.FileInfo oFileInfo= null;
-            DataRow oDrAddWFLdTranHdr = null;
+            DataRow oDrErrorLog = null;
             int iErrorCount;
             string[] filePaths = null;
             try
@@ -50,10 +50,10 @@ namespace Wrench_Radar
                 switch (iErrorLogType)
                 {
                     case 1:
-                        oFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DBTransactionErrorLog");
+                        sFolderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DBTransactionErrorLog");
                         break;
                     case 2:
-                        oFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UnexpectedErrorLog");
+                        sFolderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UnexpectedErrorLog");
                         break;
                 }
 
@@ -61,19 +61,19 @@ namespace Wrench_Radar
 
                 // dt contains info about the physical file after scanned....
                 oDsResults = new DataSet();
-                oDtAddWFLdTranHdr = new DataTable();
-                oTools.AddInputDataColumn(ref oDtAddWFLdTranHdr, "SL_NO", CEnumerator.DBManager.DataTypes.DT_NUMERIC, false, true);
-                oTools.AddInputDataColumn(ref oDtAddWFLdTranHdr, "FILE_FULL_NAME", CEnumerator.DBManager.DataTypes.DT_STRING, true);
-                oTools.AddInputDataColumn(ref oDtAddWFLdTranHdr, "EXTENSION", CEnumerator.DBManager.DataTypes.DT_STRING, true);
-                oTools.AddInputDataColumn(ref oDtAddWFLdTranHdr, "DIRECTORY", CEnumerator.DBManager.DataTypes.DT_STRING, true);
-                oTools.AddInputDataColumn(ref oDtAddWFLdTranHdr, "CREATED_DATE", CEnumerator.DBManager.DataTypes.DT_DATETIME, true);
-                oTools.AddInputDataColumn(ref oDtAddWFLdTranHdr, "MODIFIED_DATE", CEnumerator.DBManager.DataTypes.DT_DATETIME, true);
-                oTools.AddInputDataColumn(ref oDtAddWFLdTranHdr, "LENGTH", CEnumerator.DBManager.DataTypes.DT_NUMERIC, true);
-                oTools.AddInputDataColumn(ref oDtAddWFLdTranHdr, "ERROR_COUNT", CEnumerator.DBManager.DataTypes.DT_NUMERIC, true);
-                oTools.AddInputDataColumn(ref oDtAddWFLdTranHdr, "LOG_DATE", CEnumerator.DBManager.DataTypes.DT_STRING, true);
-                oTools.AddInputDataColumn(ref oDtAddWFLdTranHdr, "ERROR_LOG_TYPE", CEnumerator.DBManager.DataTypes.DT_NUMERIC, true);
+                oDtErrorLogs = new DataTable();
+                oTools.AddInputDataColumn(ref oDtErrorLogs, "SL_NO", CEnumerator.DBManager.DataTypes.DT_NUMERIC, false, true);
+                oTools.AddInputDataColumn(ref oDtErrorLogs, "FILE_FULL_NAME", CEnumerator.DBManager.DataTypes.DT_STRING, true);
+                oTools.AddInputDataColumn(ref oDtErrorLogs, "EXTENSION", CEnumerator.DBManager.DataTypes.DT_STRING, true);
+                oTools.AddInputDataColumn(ref oDtErrorLogs, "DIRECTORY", CEnumerator.DBManager.DataTypes.DT_STRING, true);
+                oTools.AddInputDataColumn(ref oDtErrorLogs, "CREATED_DATE", CEnumerator.DBManager.DataTypes.DT_DATETIME, true);
+                oTools.AddInputDataColumn(ref oDtErrorLogs, "MODIFIED_DATE", CEnumerator.DBManager.DataTypes.DT_DATETIME, true);
+                oTools.AddInputDataColumn(ref oDtErrorLogs, "LENGTH", CEnumerator.DBManager.DataTypes.DT_NUMERIC, true);
+                oTools.AddInputDataColumn(ref oDtErrorLogs, "ERROR_COUNT", CEnumerator.DBManager.DataTypes.DT_NUMERIC, true);
+                oTools.AddInputDataColumn(ref oDtErrorLogs, "LOG_DATE", CEnumerator.DBManager.DataTypes.DT_STRING, true);
+                oTools.AddInputDataColumn(ref oDtErrorLogs, "ERROR_LOG_TYPE", CEnumerator.DBManager.DataTypes.DT_NUMERIC, true);
 
-                oDsResults.Tables.Add(oDtAddWFLdTranHdr);
+                oDsResults.Tables.Add(oDtErrorLogs);
                 // SL_NO is the primary key, yet no row below assigns it. Adding rows therefore
                 // relies on the column definition produced by AddInputDataColumn, since a null or
                 // repeated key value would make Rows.Add throw.
@@ -84,7 +84,7 @@ namespace Wrench_Radar
                 // If it does not, GetFiles throws, and the catch turns that into a Fail with the
                 // exception message. When iErrorLogType is neither 1 nor 2, the path stays empty
                 // and GetFiles throws as well.
-                filePaths = Directory.GetFiles(oFilePath, "*.txt");
+                filePaths = Directory.GetFiles(sFolderPath, "*.txt");
                 for ( int i = 0 ; i < filePaths.Count() ; i++)
                 {
                     oFileInfo = new System.IO.FileInfo(filePaths[i]);
@@ -126,17 +126,17 @@ namespace Wrench_Radar
                             }
                         }
                         
-                        oDrAddWFLdTranHdr = oDsResults.Tables[0].NewRow();
-                        oDrAddWFLdTranHdr["FILE_FULL_NAME"] = oFileInfo.FullName;
-                        oDrAddWFLdTranHdr["EXTENSION"] = oFileInfo.Extension;
-                        oDrAddWFLdTranHdr["DIRECTORY"] = oFileInfo.DirectoryName;
-                        oDrAddWFLdTranHdr["CREATED_DATE"] = oFileInfo.CreationTime;
-                        oDrAddWFLdTranHdr["MODIFIED_DATE"] = oFileInfo.LastWriteTime;
-                        oDrAddWFLdTranHdr["LENGTH"] = oFileInfo.Length;
-                        oDrAddWFLdTranHdr["ERROR_COUNT"] = iErrorCount;
-                        oDrAddWFLdTranHdr["ERROR_LOG_TYPE"] = iErrorLogType;
+                        oDrErrorLog = oDsResults.Tables[0].NewRow();
+                        oDrErrorLog["FILE_FULL_NAME"] = oFileInfo.FullName;
+                        oDrErrorLog["EXTENSION"] = oFileInfo.Extension;
+                        oDrErrorLog["DIRECTORY"] = oFileInfo.DirectoryName;
+                        oDrErrorLog["CREATED_DATE"] = oFileInfo.CreationTime;
+                        oDrErrorLog["MODIFIED_DATE"] = oFileInfo.LastWriteTime;
+                        oDrErrorLog["LENGTH"] = oFileInfo.Length;
+                        oDrErrorLog["ERROR_COUNT"] = iErrorCount;
+                        oDrErrorLog["ERROR_LOG_TYPE"] = iErrorLogType;
                         
-                        oDsResults.Tables[0].Rows.Add(oDrAddWFLdTranHdr);
+                        oDsResults.Tables[0].Rows.Add(oDrErrorLog);
                         // Accepting changes after each row leaves every row in the Unchanged
                         // state. Callers that look for Added rows will find none.
                         oDsResults.AcceptChanges();
@@ -158,8 +158,8 @@ namespace Wrench_Radar
                 oDBMngr = null;
                 oFileInfo = null;
                 oTools = null;
-                oDtAddWFLdTranHdr = null;
-                oDrAddWFLdTranHdr = null;
+                oDtErrorLogs = null;
+                oDrErrorLog = null;
                 filePaths = null;
             }
             return eRetVal;
@@ -228,7 +228,7 @@ namespace Wrench_Radar
             decimal dTotalTempSizeGB = -1;
             decimal dTotalSpaceInTmpDrive = -1;
             decimal dTotalFreeSpaceInTmpDrive = -1;
-            long TSpace = 0;
+            long lTempFilesSize = 0;
 
             oDsVaultUsageDetails = new DataSet();
             CFileManager oFileMngr = null;
@@ -280,13 +280,13 @@ namespace Wrench_Radar
                     {
                         /*Total size check only for temp files that are 24 hours temp*/
                         if (items.LastWriteTime < DateTime.Now.AddDays(-1))
-                            TSpace += items.Length;
+                            lTempFilesSize += items.Length;
                     }
 
                     // Integer division on a long truncates at each step, so the result is whole
                     // gigabytes rounded down: 3,758,096,384 bytes / 1024 / 1024 / 1024 gives 3,
                     // not 3.5. The decimal conversion happens only after that truncation.
-                    dTotalTempSizeGB = Convert.ToDecimal(TSpace / 1024 / 1024 / 1024);
+                    dTotalTempSizeGB = Convert.ToDecimal(lTempFilesSize / 1024 / 1024 / 1024);
 
 
                     #endregion
@@ -518,7 +518,7 @@ namespace Wrench_Radar
             CEnumerator.ReturnCode eRetVal = CEnumerator.ReturnCode.GenericError;
             List<string> oList = null;
             DataSet oDS = null;
-            string sRadarActivitySP = string.Empty;
+            string sSQL = string.Empty;
 
             int p_iRadarActivityProcessID = -1;
 
@@ -574,11 +574,11 @@ namespace Wrench_Radar
                     if (oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_PERCENTAGE"] != System.DBNull.Value)
                         CSQLManager.MakeParm(ref oDS, "PROCESS_PERCENTAGE", CEnumerator.DBManager.DataTypes.DT_NUMERIC, oDsInput.Tables["INPUT_MAIN"].Rows[i]["PROCESS_PERCENTAGE"].ToString(), CEnumerator.DBManager.DBOperators.opr_setvalue);
                     
-                    sRadarActivitySP = CSQLManager.GetSQL("RADAR_ACTIVITY_PROCESS", oDS);
+                    sSQL = CSQLManager.GetSQL("RADAR_ACTIVITY_PROCESS", oDS);
 
                     // Rows are processed one at a time without an enclosing transaction. A failure
                     // on row n returns at once, and rows before it stay inserted and updated.
-                    if ((eRetVal = moDBMngr.ExecuteSQL(sRadarActivitySP)) != CEnumerator.ReturnCode.Success)
+                    if ((eRetVal = moDBMngr.ExecuteSQL(sSQL)) != CEnumerator.ReturnCode.Success)
                     {
                         moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, 5, null, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
                         return eRetVal;
@@ -598,9 +598,9 @@ namespace Wrench_Radar
                     oListParam = new List<string>();
                     oListParam.Add(CSQLManager.GetSetStatement(moBaton.clientTimeZone, oDS));
                     oListParam.Add(p_iActivityId + "");
-                    sRadarActivitySP = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CSQLManager.Queries_Radar.SQL_UPDATE_RADAR_ACTIVITY, oListParam);
+                    sSQL = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CSQLManager.Queries_Radar.SQL_UPDATE_RADAR_ACTIVITY, oListParam);
 
-                    if ((eRetVal = oDBManager.ExecuteSQL(sRadarActivitySP)) != CEnumerator.ReturnCode.Success)
+                    if ((eRetVal = oDBManager.ExecuteSQL(sSQL)) != CEnumerator.ReturnCode.Success)
                     {
                         moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, 3, null, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
                         return eRetVal;

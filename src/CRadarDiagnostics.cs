@@ -42,13 +42,13 @@ namespace Wrench_Radar
             string EndDateTime = string.Empty;
             DataSet oIndexList = null;
             DataSet oActiveCommands = null;
-            DataSet oMCUProjectState = null;
+            DataSet oParameters = null;
             DataSet oMainDs = null;
-            List<string> ActiveSessionids = null;
-            List<string> CurrentUserParams = null;
+            List<string> ActiveCommandFilters = null;
+            List<string> CancelProcessParams = null;
             DataRow oRow = null;
             decimal nWeightage = 0;
-            int nSessionID = -1;
+            int nProcessID = -1;
             List<String> oCommands = null;
 
             try
@@ -62,10 +62,10 @@ namespace Wrench_Radar
                     if ((oProcessReIndexRequest.objectProperties[i].PROPERTY is string) && (oProcessReIndexRequest.objectProperties[i].PROPERTY.ToUpper() == "QUERY"))
                         oCommands.Add(oProcessReIndexRequest.objectProperties[i].PROPERTY_VALUE.ToString());
                 }
-                ActiveSessionids = new List<string>();
+                ActiveCommandFilters = new List<string>();
                 moSQLs = new List<SQL>();
-                ActiveSessionids.Add(" AND R.command IN ('Alter Index') AND db_id()=r.database_id".Replace("'", "*_NCS_SINGLE_QUOTES_*"));
-                moSQLs.Add(new SQLClass { Query = Wrench_SQLBank.CSQLManager.FilterFields(Wrench_SQLBank.CSQLManager.GetSQL(Wrench_Shared.CEnumerator.Modules.eRadar, 2, ActiveSessionids), " TOP(1) SESSION_ID"),
+                ActiveCommandFilters.Add(" AND R.command IN ('Alter Index') AND db_id()=r.database_id".Replace("'", "*_NCS_SINGLE_QUOTES_*"));
+                moSQLs.Add(new SQLClass { Query = Wrench_SQLBank.CSQLManager.FilterFields(Wrench_SQLBank.CSQLManager.GetSQL(Wrench_Shared.CEnumerator.Modules.eRadar, 2, ActiveCommandFilters), " TOP(1) SESSION_ID"),
                     TableName = "ACTIVE_COMMANDS"
                 });
                 if (moSQLs.Count > 0)
@@ -74,15 +74,15 @@ namespace Wrench_Radar
                 }
                 if (oActiveCommands.Tables != null && oActiveCommands.Tables["ACTIVE_COMMANDS"].Rows.Count == 0)
                 {
-                    oMCUProjectState = new DataSet();
-                    CSQLManager.MakeParm(ref oMCUProjectState, "PROCESS_STATUS", Wrench_Shared.CEnumerator.DBManager.DataTypes.eLong, ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Cancelled).ToString(), DBOperators.eEqual);
-                    CurrentUserParams = new List<string>();
-                    CurrentUserParams.Add(CSQLManager.GetSetStatement(moBaton.clientTimeZone, oMCUProjectState));
-                    CurrentUserParams.Add(((int)Wrench_Shared.CEnumerator.Radar.ActivityProcesses.DatabaseMaintenance).ToString());
-                    CurrentUserParams.Add(" AND PROCESS_STATUS=" + (int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Running);
+                    oParameters = new DataSet();
+                    CSQLManager.MakeParm(ref oParameters, "PROCESS_STATUS", Wrench_Shared.CEnumerator.DBManager.DataTypes.eLong, ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Cancelled).ToString(), DBOperators.eEqual);
+                    CancelProcessParams = new List<string>();
+                    CancelProcessParams.Add(CSQLManager.GetSetStatement(moBaton.clientTimeZone, oParameters));
+                    CancelProcessParams.Add(((int)Wrench_Shared.CEnumerator.Radar.ActivityProcesses.DatabaseMaintenance).ToString());
+                    CancelProcessParams.Add(" AND PROCESS_STATUS=" + (int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Running);
                     oWheres = new List<string>();
                     oWheres.Add(CSQLManager.GetSQL(Wrench_Shared.CEnumerator.Modules.eRadar,
-                        (int)Wrench_Shared.CEnumerator.Queries.eRadar.eRADARMAINTENANCEACTIVITYPROCESSUPDATE, CurrentUserParams));
+                        (int)Wrench_Shared.CEnumerator.Queries.eRadar.eRADARMAINTENANCEACTIVITYPROCESSUPDATE, CancelProcessParams));
                     if (oDBManager.ExecuteSQL(oWheres) != Wrench_Shared.CEnumerator.ReturnCode.eSuccess)
                     {
                         moBaton.Messages.Add(CMsgManager.GetMessage(Wrench_Shared.CEnumerator.Modules.eRadar, (int)Wrench_Shared.CEnumerator.ResultCodes.eCancelFailed, null, 1));
@@ -94,11 +94,11 @@ namespace Wrench_Radar
                     moBaton.Messages.Add(CMsgManager.GetMessage(Wrench_Shared.CEnumerator.Modules.eRadar, (int)Wrench_Shared.CEnumerator.ResultCodes.eNotFound, null, 1));
                     return nReturnValue;
                 }
-                oMCUProjectState = new DataSet();
-                CSQLManager.MakeParm(ref oMCUProjectState, "ACTIVITY_ID", Wrench_Shared.CEnumerator.DBManager.DataTypes.eLong, "1", DBOperators.eEqual);
-                CSQLManager.MakeParm(ref oMCUProjectState, "PROCESS_STATUS", Wrench_Shared.CEnumerator.DBManager.DataTypes.eLong, ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Running).ToString(), DBOperators.eEqual);
-                oDBManager.GetFieldValue("RADAR_ACTIVITY_PROCESS", "RADAR_PROCESS_ID", ref nSessionID, oMCUProjectState);
-                if (nSessionID > 0)
+                oParameters = new DataSet();
+                CSQLManager.MakeParm(ref oParameters, "ACTIVITY_ID", Wrench_Shared.CEnumerator.DBManager.DataTypes.eLong, "1", DBOperators.eEqual);
+                CSQLManager.MakeParm(ref oParameters, "PROCESS_STATUS", Wrench_Shared.CEnumerator.DBManager.DataTypes.eLong, ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Running).ToString(), DBOperators.eEqual);
+                oDBManager.GetFieldValue("RADAR_ACTIVITY_PROCESS", "RADAR_PROCESS_ID", ref nProcessID, oParameters);
+                if (nProcessID > 0)
                 {
                     moBaton.Messages.Add(CMsgManager.GetMessage(Wrench_Shared.CEnumerator.Modules.eRadar, (int)Wrench_Shared.CEnumerator.ResultCodes.eCancelFailed, null, 1));
                     return nReturnValue;
@@ -132,7 +132,7 @@ namespace Wrench_Radar
                     oWheres.Add(string.Empty);
                     moSQLs.Add(new SQL
                     {
-                        Query = Wrench_SQLBank.CSQLManager.GetSQL(Wrench_Shared.CEnumerator.Modules.eRadar, (int)Wrench_Shared.CEnumerator.Queries.eRadar.GetDataBaseIndexList3, oWheres),
+                        Query = Wrench_SQLBank.CSQLManager.GetSQL(Wrench_Shared.CEnumerator.Modules.eRadar, (int)Wrench_Shared.CEnumerator.Queries.eRadar.GetDataBaseIndexList, oWheres),
                         TableName = "REINDEXING_LIST"
                     });
                     if (moSQLs.Count > 0)
@@ -158,7 +158,7 @@ namespace Wrench_Radar
                     }
                     if (oMainDs.Tables["INPUT_MAIN"].Rows.Count > 0)
                     {
-                        Int32.TryParse(oMainDs.Tables[0].Rows[0]["RADAR_PROCESS_ID"].ToString(), out nSessionID);
+                        Int32.TryParse(oMainDs.Tables[0].Rows[0]["RADAR_PROCESS_ID"].ToString(), out nProcessID);
                     }
                     nTableName = string.Empty;
                     for (var i = 0; i < oIndexList.Tables["REINDEXING_LIST"].Rows.Count; i++)
@@ -190,7 +190,7 @@ namespace Wrench_Radar
                         }
                         oMainDs = GetSchemaActivityProcess();
                         oRow = oMainDs.Tables["INPUT_MAIN"].NewRow();
-                        oRow["RADAR_PROCESS_ID"] = nSessionID.ToString();
+                        oRow["RADAR_PROCESS_ID"] = nProcessID.ToString();
                         oRow["PROCESS_PERCENTAGE"] = nWeightage.ToString();
                         oRow["PROCESS_PROGRESS_INFO"] = nProcessProgressInfo;
                         oMainDs.Tables["INPUT_MAIN"].Rows.Add(oRow);
@@ -206,7 +206,7 @@ namespace Wrench_Radar
                     EndDateTime = oTools.GetDate(Wrench_Shared.CEnumerator.TimeAccuracy.eDateAndTimeWithMinuteAccuracy, false, Wrench_Shared.CEnumerator.Utilities.CustomDateFormat.eDateAndTimeWithMinuteAccuracyDateInPrevioustime);
                     oMainDs = GetSchemaActivityProcess();
                     oRow = oMainDs.Tables["INPUT_MAIN"].NewRow();
-                    oRow["RADAR_PROCESS_ID"] = nSessionID.ToString();
+                    oRow["RADAR_PROCESS_ID"] = nProcessID.ToString();
                     oRow["PROCESS_PERCENTAGE"] =  (100).ToString();
                     oRow["PROCESS_END"] = EndDateTime;
                     oRow["PROCESS_STATUS"] = ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Completed).ToString();
@@ -238,16 +238,16 @@ namespace Wrench_Radar
                 DiagnosticsLogEvents.WrenchDiagnosis(Wrench_Shared.CEnumerator.DiagnosisTrigger.eTriggerOperationExit);
                 DiagnosticsLogEvents = null;
                 oDBManager = null;
-                ActiveSessionids = null;
+                ActiveCommandFilters = null;
                 MessageParameters = null;
                 oWheres = null;
                 oTools = null;
                 moSQLs = null;
                 oIndexList = null;
                 oActiveCommands = null;
-                oMCUProjectState = null;
+                oParameters = null;
                 oMainDs = null;
-                CurrentUserParams = null;
+                CancelProcessParams = null;
                 oRow = null;
                 oCommands = null;
             }

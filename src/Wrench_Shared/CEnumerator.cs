@@ -10,7 +10,7 @@ namespace Wrench_Shared
         {
             Success = 1, SUCCESS = Success, Successfull = Success, eSuccess = Success,
             Failure = 0, Fail = Failure, eFailed = Failure, FunctionFailed = Failure, GenericFailure = Failure,
-            GenericError = -1, Defalt = GenericError, eUnknown = GenericError,
+            GenericError = -1, eUnknown = GenericError,
             InternalFault = -2, SQLError = -3, SQLNoPrivilege = -4
         }
 
@@ -53,7 +53,7 @@ namespace Wrench_Shared
 
         public class Queries
         {
-            public enum eRadar { GetDataBaseIndexList3 = 1, eRADARMAINTENANCEACTIVITYPROCESSUPDATE = 1004 }
+            public enum eRadar { GetDataBaseIndexList = 1, eRADARMAINTENANCEACTIVITYPROCESSUPDATE = 1004 }
         }
 
         public class Utilities
