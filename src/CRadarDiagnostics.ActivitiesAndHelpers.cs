@@ -275,7 +275,7 @@ namespace Wrench_Radar
                     llIsDatabaseAdmin = true;
                 }
 
-                if ((Int32)oDBManager.GetFieldValue<Int32>("RADAR_ACTIVITIES", "DB_SECURITY_LEVEL", ref liSecurityLevelNumber, null) == -1)
+                if (oDBManager.GetFieldValue<Int32>("RADAR_ACTIVITIES", "DB_SECURITY_LEVEL", ref liSecurityLevelNumber, null) == ReturnCode.GenericError)
                 {
                     liSecurityLevelNumber = 0;
                 }

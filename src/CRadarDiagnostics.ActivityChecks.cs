@@ -544,10 +544,10 @@ public partial class CRadarDiagnostics
 							eReturn = Wrench_Shared.CEnumerator.ReturnCode.SQLError;
 						}
 
-						// The second error log query, passed 2, reuses oDataSetResults without
+						// The second error log query, for unexpected errors, reuses oDataSetResults without
 						// clearing it. Its text is added to sIssues from the first query when it
 						// returns rows.
-						if (GetErrorLogDetails(ref oDataSetResults,2) == Wrench_Shared.CEnumerator.ReturnCode.SUCCESS)
+						if (GetErrorLogDetails(ref oDataSetResults,(int)Wrench_Shared.CEnumerator.DiagnosisErrorLogType.UnExpectedErrorLog) == Wrench_Shared.CEnumerator.ReturnCode.SUCCESS)
 						{
 							if (oDataSetResults.Tables.Count > 0 && oDataSetResults.Tables[0].Rows.Count > 0)
 							{

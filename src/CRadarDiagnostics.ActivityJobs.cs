@@ -146,7 +146,7 @@ namespace Wrench_Radar
                     eReturnCode = CEnumerator.ReturnCode.SUCCESS;
                 }
             }
-            catch (Exception ex) { olstArgs = new List<string>();  olstArgs.Add(ex.Message); this.moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, 1, olstArgs, this.moBaton.ConfigManager.DefaultLanguageID)); eReturnCode = CEnumerator.ReturnCode.GenericFailure; }
+            catch (Exception ex) { olstArgs = new List<string>();  olstArgs.Add(ex.Message); this.moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, (int)CMsgManager.Messages_Radar.Error, olstArgs, this.moBaton.ConfigManager.DefaultLanguageID)); eReturnCode = CEnumerator.ReturnCode.GenericFailure; }
             finally
             {
                 // These references are released on every exit path, including the early return for
@@ -297,7 +297,7 @@ namespace Wrench_Radar
                 }
                 
             }
-            catch (Exception ex) { olstArgs = new List<string>(); olstArgs.Add(ex.Message); this.moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, 1, olstArgs, this.moBaton.ConfigManager.DefaultLanguageID)); eReturnCode = CEnumerator.ReturnCode.GenericFailure; }
+            catch (Exception ex) { olstArgs = new List<string>(); olstArgs.Add(ex.Message); this.moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, (int)CMsgManager.Messages_Radar.Error, olstArgs, this.moBaton.ConfigManager.DefaultLanguageID)); eReturnCode = CEnumerator.ReturnCode.GenericFailure; }
             finally
             {
                 olstArgs = null;

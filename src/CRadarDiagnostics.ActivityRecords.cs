@@ -95,7 +95,7 @@ namespace Wrench_Radar
                 // method returns Failure.
                 lstMessageArgs = new List<string>();
                 lstMessageArgs.Add(exp.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, 1, lstMessageArgs, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Error);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, (int)CMsgManager.Messages_Radar.Error, lstMessageArgs, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Error);
             }
             
             return nReturnCode;
@@ -155,7 +155,7 @@ namespace Wrench_Radar
                     oStringList.Add(CSQLManager.GetSetStatement(moBaton.clientTimeZone, oDataSet));
                     oStringList.Add(iActivityId.ToString());
                     oSQL = new List<string>();
-                    oSQL.Add(CSQLManager.GetSQL(CEnumerator.Modules.Radar, 1003, oStringList));
+                    oSQL.Add(CSQLManager.GetSQL(CEnumerator.Modules.Radar, (int)CSQLManager.Queries_Radar.SQL_UPDATE_RADAR_ACTIVITY, oStringList));
 
                     if (oDBManager.ExecuteSQL(oSQL) != CEnumerator.ReturnCode.Success)
                     {
@@ -170,7 +170,7 @@ namespace Wrench_Radar
             {
                 lstMessageArgs = new List<string>();
                 lstMessageArgs.Add(exp.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, 1, lstMessageArgs, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Error);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, (int)CMsgManager.Messages_Radar.Error, lstMessageArgs, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Error);
             }
 
             return nReturnCode;
@@ -197,7 +197,7 @@ namespace Wrench_Radar
             {
                 lstMessageArgs = new List<string>();
                 lstMessageArgs.Add(exp.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, 1, lstMessageArgs, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Error);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Radar, (int)CMsgManager.Messages_Radar.Error, lstMessageArgs, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Error);
             }
             finally
             {
@@ -360,7 +360,7 @@ namespace Wrench_Radar
 
                 // The server id must be configured and positive. Without it the id prefix would be
                 // meaningless, so the method throws rather than issue a number.
-                if ((int)oDBManager.GetFieldValue<int>("SYS_CONFIG", "NATIVE_SERVER_ID", ref nNativeServerId) == -1 || nNativeServerId <= 0)
+                if (oDBManager.GetFieldValue<int>("SYS_CONFIG", "NATIVE_SERVER_ID", ref nNativeServerId) == CEnumerator.ReturnCode.GenericError || nNativeServerId <= 0)
                 {
                     throw new NucleusException(CMsgManager.GetMessage(CEnumerator.Modules.Diagnostics, 41));
                 }

@@ -57,7 +57,7 @@ namespace Wrench_Radar
             {
                 oParamNames = new List<string>();
                 oParamNames.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 1, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.Error, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                 ioResult = CEnumerator.ReturnCode.Failure;
             }
             finally
@@ -93,7 +93,7 @@ namespace Wrench_Radar
                 }
                 else
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 11), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.ActivityNotSupported), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                     return ioResult;
                 }
 
@@ -110,7 +110,7 @@ namespace Wrench_Radar
             {
                 oParamNames = new List<string>();
                 oParamNames.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 1, oParamNames, (int)CEnumerator.MessageType.MessageBox),"", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.Error, oParamNames, (int)CEnumerator.MessageType.MessageBox),"", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                 ioResult = CEnumerator.ReturnCode.Failure;
             }
             finally
@@ -156,14 +156,14 @@ namespace Wrench_Radar
                     }
                     else
                     {
-                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 16), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.RadarUnAuthorized), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                         return ioResult;
                     }
 
                 }
                 else
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 11), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.ActivityNotSupported), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                     return ioResult;
 
                 }
@@ -172,7 +172,7 @@ namespace Wrench_Radar
             {
                 oParamNames = new List<string>();
                 oParamNames.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 1, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.Error, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                 ioResult = CEnumerator.ReturnCode.Failure;
             }
             finally
@@ -216,7 +216,7 @@ namespace Wrench_Radar
             {
                 oParamNames = new List<string>();
                 oParamNames.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 1, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.Error, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                 ioResult = CEnumerator.ReturnCode.Failure;
             }
             finally
@@ -271,13 +271,13 @@ namespace Wrench_Radar
                     }
                     else
                     {
-                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 16), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.RadarUnAuthorized), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                         return ioResult;
                     }
                 }
                 else
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 11), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.ActivityNotSupported), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                     return ioResult;
                 }
 
@@ -286,7 +286,7 @@ namespace Wrench_Radar
             {
                 oParamNames = new List<string>();
                 oParamNames.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 1, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.Error, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                 ioResult = CEnumerator.ReturnCode.Failure;
             }
             finally
@@ -337,19 +337,19 @@ namespace Wrench_Radar
                         }
                         else
                         {
-                            moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 10), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                            moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CEnumerator.ErrorMessage.SQLAgentJobsNotExists), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                             return ioResult;
                         }
                     }
                     else
                     {
-                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 16), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.RadarUnAuthorized), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                         return ioResult;
                     }
                 }
                 else
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 11), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.ActivityNotSupported), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                     return ioResult;
                 }
 
@@ -358,7 +358,7 @@ namespace Wrench_Radar
             {
                 oParamNames = new List<string>();
                 oParamNames.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 1, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.Error, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                 ioResult = CEnumerator.ReturnCode.Failure;
             }
             finally
@@ -410,13 +410,13 @@ namespace Wrench_Radar
                     }
                     else
                     {
-                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 16), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.RadarUnAuthorized), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                         return ioResult;
                     }
                 }
                 else
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 11), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.ActivityNotSupported), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                     return ioResult;
                 }
             }
@@ -424,7 +424,7 @@ namespace Wrench_Radar
             {
                 oParamNames = new List<string>();
                 oParamNames.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 1, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.Error, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                 ioResult = CEnumerator.ReturnCode.Failure;
             }
             finally
@@ -474,13 +474,13 @@ namespace Wrench_Radar
                     }
                     else
                     {
-                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 16), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.RadarUnAuthorized), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                         return ioResult;
                     }
                 }
                 else
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 11), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.ActivityNotSupported), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                     return ioResult;
 
                 }
@@ -490,7 +490,7 @@ namespace Wrench_Radar
             {
                 oParamNames = new List<string>();
                 oParamNames.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 1, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.Error, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                 ioResult = CEnumerator.ReturnCode.Failure;
             }
             finally
@@ -526,7 +526,7 @@ namespace Wrench_Radar
                 SFilterValues = new List<string>();
                 SFilterValues.Add("");
                 SFilterValues.Add(sFilterCondition);
-                oLstSQL.Add(new SQL { Query = CSQLManager.GetSQL(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 1, SFilterValues) });
+                oLstSQL.Add(new SQL { Query = CSQLManager.GetSQL(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CEnumerator.Queries.eRadar.GetDataBaseIndexList, SFilterValues) });
 
                 if (oLstSQL.Count > 0)
                     oDsReindexList = oDBManager.GetData(oLstSQL);
@@ -537,7 +537,7 @@ namespace Wrench_Radar
             {
                 oParamNames = new List<string>();
                 oParamNames.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, 1, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.AD_SYSTEM_DIAGNOSTICS, (int)CMsgManager.Messages_Radar.Error, oParamNames, (int)CEnumerator.MessageType.MessageBox), "", -1, -1, "",(int)CEnumerator.Source.Radar, null, CEnumerator.MessageType.MessageBox);
                 ioResult = CEnumerator.ReturnCode.Failure;
             }
             finally

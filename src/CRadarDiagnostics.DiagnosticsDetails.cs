@@ -134,7 +134,7 @@ namespace Wrench_Radar
                         }
                         else
                         {
-                            moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.WrenchRadar, 10), "", -1, -1, "", 1);
+                            moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.WrenchRadar, (int)CEnumerator.ErrorMessage.SQLAgentJobsNotExists), "", -1, -1, "", 1);
                             moBaton.Messages.ProcessStatus = (int)CEnumerator.ReturnCode.FunctionFailed;
                             return oResponse;
                         }
@@ -144,7 +144,7 @@ namespace Wrench_Radar
                         // On Azure PaaS the scheduler request is reported and marked failed, but
                         // processing goes on. A later successful diagnosis sets the status back to
                         // successful at the end.
-                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.WrenchRadar, 11), "", -1, -1, "", 1);
+                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.WrenchRadar, (int)CMsgManager.Messages_Radar.ActivityNotSupported), "", -1, -1, "", 1);
                         moBaton.Messages.ProcessStatus = (int)CEnumerator.ReturnCode.FunctionFailed;
                     }
                 }
@@ -320,7 +320,7 @@ namespace Wrench_Radar
                 // not changed here, so it keeps whatever value it had before the exception.
                 lstAdditionalMsg = new List<string>();
                 lstAdditionalMsg.Add(ex.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.WrenchRadar, 1, lstAdditionalMsg), "", -1, -1, "", 1);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.WrenchRadar, (int)CMsgManager.Messages_Radar.Error, lstAdditionalMsg), "", -1, -1, "", 1);
             }
             finally
             {

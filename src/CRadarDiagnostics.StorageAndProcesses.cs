@@ -30,7 +30,7 @@ namespace Wrench_Radar
         /// <param name="dDateFrom"> Lower Range of dates selection</param>
         /// <param name="dDateTo"> Upper Range of dates selection</param>
         /// <returns></returns>
-        public Wrench_Shared.CEnumerator.ReturnCode GetErrorLogDetails(ref DataSet oDsResults, int iErrorLogType = 1, DateTime? dDateFrom = null, DateTime? dDateTo = null)
+        public Wrench_Shared.CEnumerator.ReturnCode GetErrorLogDetails(ref DataSet oDsResults, int iErrorLogType = (int)CEnumerator.DiagnosisErrorLogType.NormalErrorLog, DateTime? dDateFrom = null, DateTime? dDateTo = null)
         {
 
             List<string> oList = null;
@@ -49,10 +49,10 @@ namespace Wrench_Radar
             {
                 switch (iErrorLogType)
                 {
-                    case 1:
+                    case (int)CEnumerator.DiagnosisErrorLogType.NormalErrorLog:
                         sFolderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DBTransactionErrorLog");
                         break;
-                    case 2:
+                    case (int)CEnumerator.DiagnosisErrorLogType.UnExpectedErrorLog:
                         sFolderPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UnexpectedErrorLog");
                         break;
                 }
@@ -100,7 +100,7 @@ namespace Wrench_Radar
                         // The count is reset for each matching file, so ERROR_COUNT is per file,
                         // not a running total. LOG_DATE is never filled and stays DBNull.
                         iErrorCount = 0;
-                        if (iErrorLogType == 1)
+                        if (iErrorLogType == (int)CEnumerator.DiagnosisErrorLogType.NormalErrorLog)
                         {
                             // Type 1 counts the database-failure marker. Every other type reaches
                             // the else branch and counts the unexpected-error marker, but the row
@@ -149,7 +149,7 @@ namespace Wrench_Radar
             {
                 oList = new List<string>();
                 oList.Add(exc.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, 1, oList, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, (int)CMsgManager.Messages_Radar.Error, oList, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
                 eRetVal = CEnumerator.ReturnCode.Fail;
             }
             finally
@@ -316,7 +316,7 @@ namespace Wrench_Radar
                     eRetVal = CEnumerator.ReturnCode.Success;
                 else
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, 1, null, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, (int)CMsgManager.Messages_Radar.Error, null, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
                     return eRetVal;
                 }
 
@@ -325,7 +325,7 @@ namespace Wrench_Radar
             {
                 oList = new List<string>();
                 oList.Add(exc.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, 1, oList, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, (int)CMsgManager.Messages_Radar.Error, oList, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
                 eRetVal = CEnumerator.ReturnCode.Fail;
             }
             finally
@@ -345,7 +345,7 @@ namespace Wrench_Radar
         /// </summary>
         /// <param name="ActivateOrDeactivate">1 to activate, 2 to deactivate</param>
         /// <returns></returns>
-        private CEnumerator.ReturnCode ConfigureHealthForDeadlockMonitor(int ActivateOrDeactivate = 1)
+        private CEnumerator.ReturnCode ConfigureHealthForDeadlockMonitor(int ActivateOrDeactivate = (int)CEnumerator.Radar.DiagnosticsHealth.DEADLOCK_HEALTH_ON)
         {
 
             CDiagnostics moDiagnostics = new CDiagnostics(ref moBaton);
@@ -372,7 +372,7 @@ namespace Wrench_Radar
                         oDBMngr = new CDBManager(ref moBaton);
                         // Only 1 (activate) and 2 (deactivate) act. Any other value leaves the
                         // method returning GenericError without a message.
-                        if (ActivateOrDeactivate == 1)
+                        if (ActivateOrDeactivate == (int)CEnumerator.Radar.DiagnosticsHealth.DEADLOCK_HEALTH_ON)
                         {
                             oListSQLPars = new List<SQL>();
                             oListParam = new List<string>();
@@ -405,7 +405,7 @@ namespace Wrench_Radar
                             }
 
                         }
-                        else if (ActivateOrDeactivate == 2)
+                        else if (ActivateOrDeactivate == (int)CEnumerator.Radar.DiagnosticsHealth.DEADLOCK_HEALTH_OFF)
                         {
                             sSQL = CSQLManager.GetSQL(CEnumerator.Modules.Wrench_Radar, (int)CSQLManager.Queries_Radar.SQL_ALTER_FLAG_FOR_WRENCH_PERFORMANCE_MONITOR_OFF);
 
@@ -421,13 +421,13 @@ namespace Wrench_Radar
                     }
                     else
                     {
-                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, 16, null, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
+                        moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, (int)CMsgManager.Messages_Radar.RadarUnAuthorized, null, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
                         return eRetVal;
                     }
                 }
                 else
                 {
-                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, 11, null, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
+                    moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, (int)CMsgManager.Messages_Radar.ActivityNotSupported, null, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
                     return eRetVal;
 
                 }
@@ -436,7 +436,7 @@ namespace Wrench_Radar
             {
                 oList = new List<string>();
                 oList.Add(exc.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, 1, oList, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, (int)CMsgManager.Messages_Radar.Error, oList, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
                 eRetVal = CEnumerator.ReturnCode.Fail;
             }
             finally
@@ -497,7 +497,7 @@ namespace Wrench_Radar
             {
                 oList = new List<string>();
                 oList.Add(exc.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, 1, oList, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, (int)CMsgManager.Messages_Radar.Error, oList, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
                 eRetVal = CEnumerator.ReturnCode.Fail;
             }
             finally
@@ -618,7 +618,7 @@ namespace Wrench_Radar
                 // A failure on a later row fails the whole call, though earlier rows stay saved.
                 oList = new List<string>();
                 oList.Add(exc.Message);
-                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, 1, oList, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
+                moBaton.Messages.Add(CMsgManager.GetMessage(CEnumerator.Modules.Wrench_Radar, (int)CMsgManager.Messages_Radar.Error, oList, 1), "", -1, -1, "", 1, null, CEnumerator.MessageType.Exception, null);
                 eRetVal = CEnumerator.ReturnCode.Fail;
 
             }

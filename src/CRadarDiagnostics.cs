@@ -95,7 +95,7 @@ namespace Wrench_Radar
                     return nReturnValue;
                 }
                 oParameters = new DataSet();
-                CSQLManager.MakeParm(ref oParameters, "ACTIVITY_ID", Wrench_Shared.CEnumerator.DBManager.DataTypes.eLong, "1", DBOperators.eEqual);
+                CSQLManager.MakeParm(ref oParameters, "ACTIVITY_ID", Wrench_Shared.CEnumerator.DBManager.DataTypes.eLong, ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcesses.DatabaseMaintenance).ToString(), DBOperators.eEqual);
                 CSQLManager.MakeParm(ref oParameters, "PROCESS_STATUS", Wrench_Shared.CEnumerator.DBManager.DataTypes.eLong, ((int)Wrench_Shared.CEnumerator.Radar.ActivityProcessStatus.Running).ToString(), DBOperators.eEqual);
                 oDBManager.GetFieldValue("RADAR_ACTIVITY_PROCESS", "RADAR_PROCESS_ID", ref nProcessID, oParameters);
                 if (nProcessID > 0)
